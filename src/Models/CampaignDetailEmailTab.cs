@@ -1,0 +1,11 @@
+namespace JALLETO.App.Models;
+
+/// <summary>
+/// All is value zero, so an unset tab reads as All.
+/// </summary>
+public enum CampaignDetailEmailTab
+{
+    All,
+    Opened,
+    Unopened
+}
