@@ -19,7 +19,7 @@ public partial class ActivityLogService : ObservableObject
     private string _message = "Ready.";
 
     [ObservableProperty]
-    private ActivityState _state = ActivityState.Ready;
+    private ActivityState _state = ActivityState.Idle;
 
     [ObservableProperty]
     private DateTime _timestamp = DateTime.Now;

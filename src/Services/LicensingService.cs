@@ -73,7 +73,7 @@ public class LicensingService
     public Task<LicensingAuthResponse?> LoginAsync(string email, string password, CancellationToken ct)
         => PostAsync<LicensingAuthResponse>("login.php", new { email, password, device_id = DeviceIdentity.DeviceId, device_name = DeviceIdentity.DeviceLabel, os_version = DeviceIdentity.OsVersion }, ct);
 
-    public Task<CheckSessionResponse?> CheckSessionAsync(string sessionToken, CancellationToken ct)
+    public Task<CheckSessionResponse?> CheckSessionAsync(string sessionToken, CancellationToken ct = default)
         => PostAsync<CheckSessionResponse>("check_session.php", new { session_token = sessionToken }, ct);
 
     /// <summary>
@@ -117,7 +117,7 @@ public class LicensingService
     /// The same device ID goes out as machine_id here, not device_id as in login and OTP
     /// verification.
     /// </summary>
-    public Task<ActivateResponse?> ActivateAsync(string username, string activationKey, CancellationToken ct)
+    public Task<ActivateResponse?> ActivateAsync(string username, string activationKey, CancellationToken ct = default)
         => PostAsync<ActivateResponse>("activate.php", new
         {
             username,

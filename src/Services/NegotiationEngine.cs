@@ -4,15 +4,6 @@ using JALLETO.App.Models;
 
 namespace JALLETO.App.Services;
 
-public enum ReplyClassification
-{
-    Accepted,
-    Rejected,
-    Countered,
-    Question,
-    Other
-}
-
 public record NegotiationResult(
     ReplyClassification Classification,
     string DraftResponse,

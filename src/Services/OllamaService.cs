@@ -32,7 +32,7 @@ public class OllamaService
     }
 
     /// <summary>Checks that Ollama is reachable and that the configured model has been pulled.</summary>
-    public async Task<OllamaStatus> CheckStatusAsync(CancellationToken ct)
+    public async Task<OllamaStatus> CheckStatusAsync(CancellationToken ct = default)
     {
         try
         {

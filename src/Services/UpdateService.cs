@@ -23,7 +23,7 @@ public class UpdateService
         PropertyNameCaseInsensitive = true,
     };
 
-    public async Task<UpdateCheckResult> CheckForUpdateAsync(CancellationToken ct)
+    public async Task<UpdateCheckResult> CheckForUpdateAsync(CancellationToken ct = default)
     {
         try
         {
