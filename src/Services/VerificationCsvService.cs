@@ -19,16 +19,15 @@ public static class VerificationCsvService
     };
 
     // MX Record/SMTP/Risk Score are blanked for statuses without a passed
-    // check; Reason is only shown for some of those statuses.
+    // check; Reason is only shown for Risky.
     public static string[] GetRowFields(VerifiedEmailResult r)
     {
-        var showPassed = r.Status is VerificationStatus.Deliverable or VerificationStatus.CatchAll
-            or VerificationStatus.Unknown;
+        var showPassed = r.Status is VerificationStatus.Valid or VerificationStatus.Risky;
         var mx = showPassed ? (r.HasMxRecord ? "True" : "False") : string.Empty;
         var smtp = showPassed ? (r.SmtpAccepted ? "True" : "False") : string.Empty;
         var status = r.Status.ToString();
         var risk = showPassed ? r.RiskScore.ToString("F0") : string.Empty;
-        var reason = r.Status is VerificationStatus.CatchAll or VerificationStatus.Unknown
+        var reason = r.Status is VerificationStatus.Risky
             ? r.Note
             : string.Empty;
         return new[]

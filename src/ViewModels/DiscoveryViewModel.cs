@@ -163,7 +163,7 @@ public partial class DiscoveryViewModel : ObservableObject
 
     private bool FilterResult(object obj)
     {
-        // Anything that is not a DomainResult is left visible. Pending and Running rows match only
+        // Anything that is not a DomainResult is left visible. Pending and Scanning rows match only
         // the All filter.
         if (obj is not DomainResult r) return true;
         return ActiveFilter switch
@@ -420,7 +420,7 @@ public partial class DiscoveryViewModel : ObservableObject
                             return; // credits ran out mid-scan — stop before more lookups
                         try
                         {
-                            Application.Current.Dispatcher.Invoke(() => row.Status = DiscoveryStatus.Running);
+                            Application.Current.Dispatcher.Invoke(() => row.Status = DiscoveryStatus.Scanning);
                         }
                         catch (OperationCanceledException)
                         {
@@ -558,7 +558,7 @@ public partial class DiscoveryViewModel : ObservableObject
                 : cancelled
                     ? $"Stopped. {FoundCount} email(s) found, {NotFoundCount} domain(s) not found, {InvalidCount} invalid of {TotalDomains} domain(s)."
                     : $"Done. {FoundCount} email(s) found, {NotFoundCount} domain(s) not found, {InvalidCount} invalid of {TotalDomains} domain(s).";
-            _activityLog?.Report($"Domain scan completed — {FoundCount} found, {NotFoundCount} not found, {InvalidCount} invalid of {TotalDomains}", unexpectedError != null ? ActivityState.Error : ActivityState.Completed);
+            _activityLog?.Report($"Domain scan completed — {FoundCount} found, {NotFoundCount} not found, {InvalidCount} invalid of {TotalDomains}", unexpectedError != null ? ActivityState.Error : ActivityState.Success);
 
             // Fill in Domain Rating for any found domain still lacking one —
             // separate from, and after, the core discovery work.
@@ -807,7 +807,7 @@ public partial class DiscoveryViewModel : ObservableObject
         if (row is null || !Results.Remove(row)) return;
         switch (row.Status)
         {
-            // Math.Max keeps each counter at zero or above. Removing a Pending or Running row
+            // Math.Max keeps each counter at zero or above. Removing a Pending or Scanning row
             // changes no counter, and TotalDomains and CompletedCount are never adjusted.
             case DiscoveryStatus.Found: FoundCount = Math.Max(0, FoundCount - 1); break;
             case DiscoveryStatus.NotFound: NotFoundCount = Math.Max(0, NotFoundCount - 1); break;

@@ -36,6 +36,8 @@ public partial class MainViewModel : ObservableObject
     public CreditService Credits { get; }
     public RemoteConfigService RemoteConfig { get; }
     public OllamaAvailabilityService OllamaAvailability { get; }
+    public DiscoveryViewModel Discovery { get; }
+    public VerificationViewModel Verification { get; }
 
     public ObservableCollection<NavItem> NavItems { get; } = new()
     {
@@ -96,6 +98,12 @@ public partial class MainViewModel : ObservableObject
         _networkStatus = new NetworkStatusService();
         _networkStatus.StatusChanged += (connected, _) =>
             Application.Current?.Dispatcher.BeginInvoke(() => IsOnline = connected);
+
+        var ratings = new DomainRatingService(_licensing, session.SessionToken);
+        Discovery = new DiscoveryViewModel(settingsService, settings, ActivityLog, Credits, ratings);
+        Verification = new VerificationViewModel(Discovery, ActivityLog, Credits);
+        _pages["Email Discovery"] = Discovery;
+        _pages["Email Verifier"] = Verification;
 
         NavigateTo(NavItems[0].Key);
     }

@@ -349,7 +349,7 @@ public partial class VerificationViewModel : ObservableObject
                     : $"Done. {ValidCount} valid, {RiskyCount} risky, {InvalidCount} invalid of {TotalEmails} email(s).";
             _activityLog?.Report($"Email verification completed — {ValidCount} valid, {RiskyCount} risky, {InvalidCount} invalid of {TotalEmails}", unexpectedError != null ? ActivityState.Error : ActivityState.Success);
             if (_credits != null)
-                await _credits.EndRunAsync(runId, (TotalEmails, ValidCount, RiskyCount, InvalidCount));
+                await _credits.EndRunAsync(runId, new { totalEmails = TotalEmails, valid = ValidCount, risky = RiskyCount, invalid = InvalidCount });
         }
         finally
         {

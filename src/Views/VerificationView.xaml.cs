@@ -74,7 +74,7 @@ public partial class VerificationView : UserControl
         "SMTP" => row.IsChecked ? row.SmtpAccepted.ToString() : string.Empty,
         "STATUS" => string.IsNullOrWhiteSpace(row.Note) ? row.Status.ToString() : row.Note,
         "RISK SCORE" => row.IsChecked ? $"{row.RiskScore:F0}%" : string.Empty,
-        "REASON" => (row.Status is VerificationStatus.Accept or VerificationStatus.CatchAll)
+        "REASON" => row.Status is VerificationStatus.Risky
             ? row.Note
             : string.Empty,
         _ => string.Empty,
