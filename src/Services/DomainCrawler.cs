@@ -202,11 +202,14 @@ public class DomainCrawler
         return FileEndings.Any(e => email.EndsWith(e, StringComparison.Ordinal)) ? null : email;
     }
 
-    /// <summary>Footer, then header/nav, by tag or by a class/id naming them; anything else is the body.</summary>
+    /// <summary>
+    /// Footer, then header/nav, by tag or by a class/id naming them below &lt;body&gt; (whose classes
+    /// describe the whole page); anything else is the body.
+    /// </summary>
     private static SourceLocation HomepageSection(HtmlNode node)
     {
         var headerOrNav = false;
-        for (var n = node; n is not null; n = n.ParentNode)
+        for (var n = node; n is not null && n.Name is not ("body" or "html"); n = n.ParentNode)
         {
             var marks = (n.GetAttributeValue("class", string.Empty) + " " + n.GetAttributeValue("id", string.Empty)).ToLowerInvariant();
             if (n.Name == "footer" || marks.Contains("footer"))
