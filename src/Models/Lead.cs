@@ -1,3 +1,4 @@
+using System.Text.Json.Serialization;
 using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace JALLETO.App.Models;
@@ -18,8 +19,10 @@ public partial class Lead : ObservableObject
 
     /// <summary>
     /// Assigning a new dictionary also replaces the case-insensitive comparer with the new
-    /// dictionary's own comparer.
+    /// dictionary's own comparer. JSON loading fills the existing dictionary instead, so a lead read
+    /// from prospect_lists.json or campaigns.json keeps the case-insensitive keys.
     /// </summary>
+    [JsonObjectCreationHandling(JsonObjectCreationHandling.Populate)]
     public Dictionary<string, string> ExtraFields { get; set; } = new(StringComparer.OrdinalIgnoreCase);
 
     public string this[string fieldName]
