@@ -36,6 +36,7 @@ public partial class MainViewModel : ObservableObject
     public CreditService Credits { get; }
     public RemoteConfigService RemoteConfig { get; }
     public OllamaAvailabilityService OllamaAvailability { get; }
+    public SiteAllocatorViewModel SiteAllocator { get; }
 
     public ObservableCollection<NavItem> NavItems { get; } = new()
     {
@@ -96,6 +97,9 @@ public partial class MainViewModel : ObservableObject
         _networkStatus = new NetworkStatusService();
         _networkStatus.StatusChanged += (connected, _) =>
             Application.Current?.Dispatcher.BeginInvoke(() => IsOnline = connected);
+
+        SiteAllocator = new SiteAllocatorViewModel(settings);
+        _pages["Site Allocator"] = SiteAllocator;
 
         NavigateTo(NavItems[0].Key);
     }
