@@ -191,7 +191,7 @@ public class CampaignSendService
             {
                 // Runs on success, cancellation and exceptions, and reports the counts reached so
                 // far.
-                await _credits.EndRunAsync(runId, (sentCount, failedCount));
+                await _credits.EndRunAsync(runId, new { sent = sentCount, failed = failedCount });
             }
         }
     }

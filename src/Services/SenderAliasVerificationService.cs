@@ -27,7 +27,7 @@ public class SenderAliasVerificationService
 
         var r = await _smtp.SendAsync(account, aliasAddress,
             subject: "HarbiLeads verification code: " + code,
-            htmlBody: $"Your HarbiLeads sender verification code for {aliasAddress} is {code}.\r\n\r\n" +
+            plainBody: $"Your HarbiLeads sender verification code for {aliasAddress} is {code}.\r\n\r\n" +
                       "Enter this code in the HarbiLeads app to continue verifying this From address. " +
                       "The code expires in 10 minutes.",
             ct: ct);
@@ -55,8 +55,8 @@ public class SenderAliasVerificationService
         var token = Guid.NewGuid().ToString("N")[..8];
         var sent = await _smtp.SendAsync(account, account.EmailAddress,
             subject: "HarbiLeads From check " + token,
-            htmlBody: "This is an automatic HarbiLeads test message used to confirm your From (sender alias) setting. You can delete it.",
-            ct: ct, fromOverride: alias.EmailAddress);
+            plainBody: "This is an automatic HarbiLeads test message used to confirm your From (sender alias) setting. You can delete it.",
+            ct: ct, fromAddress: alias.EmailAddress);
         if (!sent.Success)
             return (false, "The test email could not be sent: " + sent.Error);
 

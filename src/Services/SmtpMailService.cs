@@ -29,9 +29,9 @@ public class SmtpMailService
     public async Task<SendResult> SendAsync(
         EmailAccount account,
         string toAddress, string subject, string plainBody,
-        string? inReplyToMessageId,
-        IEnumerable<string> references,
-        CancellationToken ct,
+        string? inReplyToMessageId = null,
+        IEnumerable<string>? references = null,
+        CancellationToken ct = default,
         string? fromAddress = null)
     {
         // A blank or unreadable saved password fails here, before any network work starts.

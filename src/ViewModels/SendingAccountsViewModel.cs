@@ -107,9 +107,9 @@ public partial class SendingAccountsViewModel : ObservableObject
                 "Pro Feature",
                 "You've reached your account limit for the Free plan. Upgrade to Pro for unlimited sending accounts.",
                 "🔒",
-                showUpgrade: true,
-                primaryActionLabel: "Upgrade to Pro",
-                primaryActionUrl: "https://vendor.example/pricing/")
+                isUpgrade: true,
+                actionButtonText: "Upgrade to Pro",
+                actionUrl: "https://vendor.example/pricing/")
             { Owner = Application.Current.MainWindow }.ShowDialog();
             return;
         }
@@ -122,6 +122,7 @@ public partial class SendingAccountsViewModel : ObservableObject
             _settingsService.Save(_appSettings);
             Refresh();
             StatusMessage = "Account connected.";
+            WeakReferenceMessenger.Default.Send(new AccountsChangedMessage());
         }
     }
 
@@ -155,6 +156,7 @@ public partial class SendingAccountsViewModel : ObservableObject
         _settingsService.Save(_appSettings);
         Refresh();
         StatusMessage = "Account removed.";
+        WeakReferenceMessenger.Default.Send(new AccountsChangedMessage());
     }
 
     /// <summary>Disables server-side Auto Follow-Up for this mailbox without removing it.</summary>
