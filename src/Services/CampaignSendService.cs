@@ -307,7 +307,7 @@ public class CampaignSendService
             var baseUrl = tracking.ServerBaseUrl.TrimEnd('/');
             foreach (var anchor in anchors)
             {
-                var href = anchor.GetAttributeValue("href", string.Empty);
+                var href = HtmlEntity.DeEntitize(anchor.GetAttributeValue("href", string.Empty));
                 // Only absolute http(s) links are wrapped. mailto:, relative and "#" links keep
                 // their href.
                 if (!href.StartsWith("http://", StringComparison.OrdinalIgnoreCase) &&
