@@ -28,7 +28,7 @@ public class ImapInboxService
         try
         {
             using var client = await ConnectAsync(account, ct);
-            IMailFolder folder;
+            IMailFolder? folder;
             try { folder = client.GetFolder(SpecialFolder.All); }
             catch (NotSupportedException) { folder = client.Inbox; }
             folder ??= client.Inbox;

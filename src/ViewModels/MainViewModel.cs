@@ -39,6 +39,7 @@ public partial class MainViewModel : ObservableObject
     public DiscoveryViewModel Discovery { get; }
     public VerificationViewModel Verification { get; }
     public SiteAllocatorViewModel SiteAllocator { get; }
+    public EmailSenderViewModel EmailSender { get; }
 
     public ObservableCollection<NavItem> NavItems { get; } = new()
     {
@@ -108,6 +109,10 @@ public partial class MainViewModel : ObservableObject
 
         SiteAllocator = new SiteAllocatorViewModel(settings);
         _pages["Site Allocator"] = SiteAllocator;
+
+        var accountService = new EmailAccountService();
+        EmailSender = new EmailSenderViewModel(Discovery, Verification, settings, settingsService, accountService, ActivityLog, Credits, session.SessionToken, RemoteConfig);
+        _pages["Email Sender"] = EmailSender;
 
         NavigateTo(NavItems[0].Key);
     }
