@@ -154,7 +154,7 @@ public class NegotiationEngine
         return decimal.Round(quote * percent / 100m, 2, MidpointRounding.AwayFromZero);
     }
 
-    public async Task<NegotiationResult> DraftReplyAsync(DealThread thread, string incomingReplyText, CancellationToken ct, bool isRegenerate = false)
+    public async Task<NegotiationResult> DraftReplyAsync(DealThread thread, string incomingReplyText, CancellationToken ct = default, bool isRegenerate = false)
     {
         var extractedQuote = ExtractPrice(incomingReplyText);
         // A quote already stored on the thread wins over one found in this reply, so every counter
