@@ -268,7 +268,7 @@ public partial class ApprovalCenterViewModel : ObservableObject
                 subject,
                 draft.SuggestedResponse,
                 inReplyToMessageId: draft.IncomingMessageId,
-                referenceMessageIds: thread.Messages.Select(m => m.MessageId));
+                references: thread.Messages.Select(m => m.MessageId));
         }
         catch (Exception ex)
         {
