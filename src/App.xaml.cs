@@ -65,6 +65,8 @@ namespace JALLETO.App
             var viewModel = new MainViewModel(settings, settingsService, session, sessionStore);
             var mainWindow = new MainWindow(viewModel);
 
+            // Deal-stage edits on the threads reach disk only through SaveThreads.
+            mainWindow.Closed += (_, _) => viewModel.Outreach.SaveThreads();
             // Closing the main window ends the app even if other windows are still open.
             mainWindow.Closed += (_, _) => Shutdown();
             MainWindow = mainWindow;

@@ -38,6 +38,7 @@ public partial class MainViewModel : ObservableObject
     public OllamaAvailabilityService OllamaAvailability { get; }
     public DiscoveryViewModel Discovery { get; }
     public VerificationViewModel Verification { get; }
+    public OutreachNegotiationViewModel Outreach { get; }
 
     public ObservableCollection<NavItem> NavItems { get; } = new()
     {
@@ -104,6 +105,9 @@ public partial class MainViewModel : ObservableObject
         Verification = new VerificationViewModel(Discovery, ActivityLog, Credits);
         _pages["Email Discovery"] = Discovery;
         _pages["Email Verifier"] = Verification;
+
+        Outreach = new OutreachNegotiationViewModel(Discovery, settings, settingsService, ActivityLog);
+        _pages["Outreach & Negotiation"] = Outreach;
 
         NavigateTo(NavItems[0].Key);
     }
