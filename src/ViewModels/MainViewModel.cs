@@ -38,6 +38,8 @@ public partial class MainViewModel : ObservableObject
     public OllamaAvailabilityService OllamaAvailability { get; }
     public DiscoveryViewModel Discovery { get; }
     public VerificationViewModel Verification { get; }
+    public SiteAllocatorViewModel SiteAllocator { get; }
+    public EmailSenderViewModel EmailSender { get; }
     public OutreachNegotiationViewModel Outreach { get; }
 
     public ObservableCollection<NavItem> NavItems { get; } = new()
@@ -105,6 +107,13 @@ public partial class MainViewModel : ObservableObject
         Verification = new VerificationViewModel(Discovery, ActivityLog, Credits);
         _pages["Email Discovery"] = Discovery;
         _pages["Email Verifier"] = Verification;
+
+        SiteAllocator = new SiteAllocatorViewModel(settings);
+        _pages["Site Allocator"] = SiteAllocator;
+
+        var accountService = new EmailAccountService();
+        EmailSender = new EmailSenderViewModel(Discovery, Verification, settings, settingsService, accountService, ActivityLog, Credits, session.SessionToken, RemoteConfig);
+        _pages["Email Sender"] = EmailSender;
 
         Outreach = new OutreachNegotiationViewModel(Discovery, settings, settingsService, ActivityLog);
         _pages["Outreach & Negotiation"] = Outreach;
