@@ -1,5 +1,6 @@
 using JALLETO.App.Models;
 using JALLETO.App.Services;
+using JALLETO.Stubs;
 using Xunit;
 
 namespace JALLETO.App.Tests;
@@ -43,6 +44,36 @@ public class OutreachNegotiationTests
         var done = new DealThread();
         engine.ApplyResultToThread(done, accepted);
         Assert.Equal(ThreadStatus.ReadyToClose, done.Status);
+    }
+
+    [Fact]
+    public async Task DraftReply_ThroughTheOllamaStandIn_TakesTheAiDraftAndItsClassification()
+    {
+        var url = $"http://127.0.0.1:{TestEnvironment.FreePort()}";
+        await using var server = StubServer.Start(url);
+        var engine = Engine(url + "/ollama");
+        var thread = new DealThread { Domain = "news.test" };
+
+        // The heuristic says Countered; the stand-in answers "countered" too, and its body carries
+        // the offer the engine put in the prompt.
+        var result = await engine.DraftReplyAsync(thread, "Hello, a sponsored post costs $400. Is that ok?");
+        Assert.True(result.WasAiGenerated);
+        Assert.Equal(ReplyClassification.Countered, result.Classification);
+        Assert.Equal(120m, result.SuggestedOffer);
+        Assert.StartsWith("Hi,", result.DraftResponse);
+        Assert.Contains("$120", result.DraftResponse);
+        Assert.DoesNotContain("CLASSIFICATION", result.DraftResponse);
+
+        // Where the heuristic reads "deal" as an acceptance, the model's label wins.
+        const string reply = "Looking for a good deal? Our rate is $300.";
+        Assert.Equal(ReplyClassification.Accepted, NegotiationEngine.ClassifyHeuristic(reply));
+        Assert.Equal(ReplyClassification.Countered, (await engine.DraftReplyAsync(thread, reply)).Classification);
+
+        // A model the server has not pulled: the engine falls back to its templates.
+        var missing = new AiSettings { OllamaUrl = url + "/ollama", ModelName = "mistral" };
+        var fallback = await new NegotiationEngine(new OllamaService(missing), missing, NegotiationSettings.CreateDefault(), "")
+            .DraftReplyAsync(thread, "Not interested, sorry.");
+        Assert.Equal((false, ReplyClassification.Rejected), (fallback.WasAiGenerated, fallback.Classification));
     }
 
     [Theory]
