@@ -541,7 +541,7 @@ public partial class DashboardViewModel : ObservableObject
             items.Add(new DashboardActivityItem
             {
                 Message = entry.Message,
-                Status = entry.State == ActivityState.Error ? DashboardActivityStatus.Failed : DashboardActivityStatus.Success,
+                Status = entry.State == ActivityState.Error ? DashboardActivityStatus.Failed : DashboardActivityStatus.Completed,
                 Timestamp = entry.Timestamp
             });
         }

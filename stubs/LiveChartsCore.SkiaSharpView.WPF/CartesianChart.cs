@@ -1,0 +1,59 @@
+// Stand-in for CartesianChart of the LiveChartsCore.SkiaSharpView.WPF package, which this machine's
+// NuGet does not serve. It takes the same Series/XAxes/YAxes as the real control and draws each
+// series' values as a plain line from zero up to the largest value; axes are held, not drawn.
+using System.Collections;
+using System.Windows;
+using System.Windows.Media;
+using LiveChartsCore.Kernel.Sketches;
+
+namespace LiveChartsCore.SkiaSharpView.WPF;
+
+/// <summary>A cartesian chart: its series drawn over the X and Y axes.</summary>
+public class CartesianChart : FrameworkElement
+{
+    public static readonly DependencyProperty SeriesProperty = DependencyProperty.Register(
+        nameof(Series), typeof(IEnumerable<ISeries>), typeof(CartesianChart),
+        new FrameworkPropertyMetadata(Array.Empty<ISeries>(), FrameworkPropertyMetadataOptions.AffectsRender));
+
+    public static readonly DependencyProperty XAxesProperty = DependencyProperty.Register(
+        nameof(XAxes), typeof(IEnumerable<ICartesianAxis>), typeof(CartesianChart),
+        new FrameworkPropertyMetadata(Array.Empty<ICartesianAxis>(), FrameworkPropertyMetadataOptions.AffectsRender));
+
+    public static readonly DependencyProperty YAxesProperty = DependencyProperty.Register(
+        nameof(YAxes), typeof(IEnumerable<ICartesianAxis>), typeof(CartesianChart),
+        new FrameworkPropertyMetadata(Array.Empty<ICartesianAxis>(), FrameworkPropertyMetadataOptions.AffectsRender));
+
+    public IEnumerable<ISeries> Series
+    {
+        get => (IEnumerable<ISeries>)GetValue(SeriesProperty);
+        set => SetValue(SeriesProperty, value);
+    }
+
+    public IEnumerable<ICartesianAxis> XAxes
+    {
+        get => (IEnumerable<ICartesianAxis>)GetValue(XAxesProperty);
+        set => SetValue(XAxesProperty, value);
+    }
+
+    public IEnumerable<ICartesianAxis> YAxes
+    {
+        get => (IEnumerable<ICartesianAxis>)GetValue(YAxesProperty);
+        set => SetValue(YAxesProperty, value);
+    }
+
+    protected override void OnRender(DrawingContext dc)
+    {
+        var pen = new Pen(Brushes.SeaGreen, 2);
+        foreach (var series in Series ?? [])
+        {
+            var values = (series.Values ?? Array.Empty<object>()).Cast<object>()
+                .Select(v => v is IConvertible c ? c.ToDouble(null) : 0).ToList();
+            if (values.Count < 2) continue;
+            var max = Math.Max(1, values.Max());
+            var points = values.Select((v, i) => new Point(
+                ActualWidth * i / (values.Count - 1), ActualHeight * (1 - v / max))).ToList();
+            for (var i = 1; i < points.Count; i++)
+                dc.DrawLine(pen, points[i - 1], points[i]);
+        }
+    }
+}
