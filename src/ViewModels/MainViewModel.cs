@@ -38,6 +38,7 @@ public partial class MainViewModel : ObservableObject
     public OllamaAvailabilityService OllamaAvailability { get; }
     public DiscoveryViewModel Discovery { get; }
     public VerificationViewModel Verification { get; }
+    public SiteAllocatorViewModel SiteAllocator { get; }
 
     public ObservableCollection<NavItem> NavItems { get; } = new()
     {
@@ -104,6 +105,9 @@ public partial class MainViewModel : ObservableObject
         Verification = new VerificationViewModel(Discovery, ActivityLog, Credits);
         _pages["Email Discovery"] = Discovery;
         _pages["Email Verifier"] = Verification;
+
+        SiteAllocator = new SiteAllocatorViewModel(settings);
+        _pages["Site Allocator"] = SiteAllocator;
 
         NavigateTo(NavItems[0].Key);
     }
