@@ -40,6 +40,7 @@ public partial class MainViewModel : ObservableObject
     public VerificationViewModel Verification { get; }
     public SiteAllocatorViewModel SiteAllocator { get; }
     public EmailSenderViewModel EmailSender { get; }
+    public OutreachNegotiationViewModel Outreach { get; }
 
     public ObservableCollection<NavItem> NavItems { get; } = new()
     {
@@ -113,6 +114,9 @@ public partial class MainViewModel : ObservableObject
         var accountService = new EmailAccountService();
         EmailSender = new EmailSenderViewModel(Discovery, Verification, settings, settingsService, accountService, ActivityLog, Credits, session.SessionToken, RemoteConfig);
         _pages["Email Sender"] = EmailSender;
+
+        Outreach = new OutreachNegotiationViewModel(Discovery, settings, settingsService, ActivityLog);
+        _pages["Outreach & Negotiation"] = Outreach;
 
         NavigateTo(NavItems[0].Key);
     }

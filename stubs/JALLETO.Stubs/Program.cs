@@ -1,6 +1,7 @@
 // Stand-in server for local runs and the tests, bound to 127.0.0.1. It stands in for the product
 // maker's own servers, which can't be had: the open-tracking server (TrackingStub.cs) and the
-// follow-up scheduling server (FollowUpStub.cs). Each stand-in maps its endpoints from a static
+// follow-up scheduling server (FollowUpStub.cs); and the local Ollama AI server, which can't be
+// installed here (OllamaStub.cs, under /ollama). Each stand-in maps its endpoints from a static
 // extension method, so another file can add its own.
 namespace JALLETO.Stubs;
 
@@ -23,7 +24,7 @@ public static class StubServer
         var app = builder.Build();
         app.MapTrackingStub(app.Configuration["ApiKey"] ?? DefaultApiKey);
         app.MapFollowUpStub();
-        // The Ollama stand-in's mapping goes here (app.MapOllamaStub(), on its own path prefix).
+        app.MapOllamaStub();
         return app;
     }
 
