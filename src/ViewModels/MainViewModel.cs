@@ -41,6 +41,7 @@ public partial class MainViewModel : ObservableObject
     public SiteAllocatorViewModel SiteAllocator { get; }
     public EmailSenderViewModel EmailSender { get; }
     public OutreachNegotiationViewModel Outreach { get; }
+    public DashboardViewModel Dashboard { get; }
 
     public ObservableCollection<NavItem> NavItems { get; } = new()
     {
@@ -118,6 +119,10 @@ public partial class MainViewModel : ObservableObject
         Outreach = new OutreachNegotiationViewModel(Discovery, settings, settingsService, ActivityLog);
         _pages["Outreach & Negotiation"] = Outreach;
 
+        // Last: its constructor refreshes from all the modules above.
+        Dashboard = new DashboardViewModel(Discovery, Verification, EmailSender, Outreach, ActivityLog, NavigateTo);
+        _pages["Dashboard"] = Dashboard;
+
         NavigateTo(NavItems[0].Key);
     }
 
@@ -126,6 +131,7 @@ public partial class MainViewModel : ObservableObject
     {
         SelectedNavItem = NavItems.FirstOrDefault(n => n.Key == key);
         CurrentPage = _pages.GetValueOrDefault(key);
+        if (key == "Dashboard") Dashboard.Refresh();
     }
 
     [RelayCommand]
