@@ -54,9 +54,6 @@ public partial class MainViewModel : ObservableObject
     };
 
     [ObservableProperty]
-    private NavItem? _selectedNavItem;
-
-    [ObservableProperty]
     private object? _currentPage;
 
     [ObservableProperty]
@@ -126,18 +123,14 @@ public partial class MainViewModel : ObservableObject
         NavigateTo(NavItems[0].Key);
     }
 
-    /// <summary>Shows the module registered under <paramref name="key"/>; the Dashboard's quick actions call it.</summary>
+    /// <summary>
+    /// Shows the module registered under <paramref name="key"/>, or the locked-feature dialog when the
+    /// remote config locks it. The navigation list and the Dashboard's quick actions both come here.
+    /// </summary>
     public void NavigateTo(string key)
     {
-        SelectedNavItem = NavItems.FirstOrDefault(n => n.Key == key);
-        CurrentPage = _pages.GetValueOrDefault(key);
-        if (key == "Dashboard") Dashboard.Refresh();
-    }
-
-    [RelayCommand]
-    private void Navigate(NavItem item)
-    {
-        if (item.IsLocked)
+        var item = NavItems.FirstOrDefault(n => n.Key == key);
+        if (item is { IsLocked: true })
         {
             var module = ModuleKeys.TryGetValue(item.Key, out var moduleKey)
                 ? RemoteConfig.Config.Modules.GetValueOrDefault(moduleKey)
@@ -153,8 +146,12 @@ public partial class MainViewModel : ObservableObject
             return;
         }
 
-        NavigateTo(item.Key);
+        CurrentPage = _pages.GetValueOrDefault(key);
+        if (key == "Dashboard") Dashboard.Refresh();
     }
+
+    [RelayCommand]
+    private void Navigate(NavItem item) => NavigateTo(item.Key);
 
     [RelayCommand]
     private void OpenSettings()
