@@ -7,9 +7,9 @@ namespace JALLETO.App.Services;
 /// <summary>The hardware ID and human-readable device name that the licensing calls send.</summary>
 public static class DeviceIdentity
 {
-    /// <summary>A stable hash of the machine, the user and the OS, so the same device always reports the same ID.</summary>
+    /// <summary>A stable hash of the machine and the user (not the OS version, which updates change), so the same device always reports the same ID.</summary>
     public static string DeviceId { get; } = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(
-        $"{Environment.MachineName}|{Environment.UserName}|{RuntimeInformation.OSDescription}|{Environment.ProcessorCount}")))[..32];
+        $"{Environment.MachineName}|{Environment.UserName}")))[..32];
 
     public static string DeviceLabel => $"{Environment.MachineName} ({Environment.UserName})";
 

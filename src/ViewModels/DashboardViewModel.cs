@@ -39,7 +39,7 @@ public partial class DashboardViewModel : ObservableObject
     private readonly EmailSenderViewModel _emailSender;
     private readonly OutreachNegotiationViewModel _outreach;
     private readonly ActivityLogService _activityLog;
-    private readonly Action<string> _navigateToModule;
+    private readonly Func<string, bool> _navigateToModule;
 
     /// <summary>Campaigns run within the selected range.</summary>
     [ObservableProperty] private int _heroCampaignsRun;
@@ -129,7 +129,7 @@ public partial class DashboardViewModel : ObservableObject
         EmailSenderViewModel emailSender,
         OutreachNegotiationViewModel outreach,
         ActivityLogService activityLog,
-        Action<string> navigateToModule)
+        Func<string, bool> navigateToModule)
     {
         _discovery = discovery;
         _verification = verification;
@@ -557,7 +557,7 @@ public partial class DashboardViewModel : ObservableObject
     [RelayCommand]
     private void QuickNewCampaign()
     {
-        _navigateToModule("Email Sender");
+        if (!_navigateToModule("Email Sender")) return;
         _emailSender.SetTabCommand.Execute(EmailSenderTab.Campaigns);
         _emailSender.Campaigns.OpenNewCampaignWizardCommand.Execute(null);
     }
@@ -565,7 +565,7 @@ public partial class DashboardViewModel : ObservableObject
     [RelayCommand]
     private void QuickCheckInbox()
     {
-        _navigateToModule("Outreach & Negotiation");
+        if (!_navigateToModule("Outreach & Negotiation")) return;
         _outreach.SelectApprovalTabCommand.Execute(null);
         _outreach.Approval.CheckInboxCommand.Execute(null);
     }

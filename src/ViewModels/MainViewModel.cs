@@ -82,6 +82,11 @@ public partial class MainViewModel : ObservableObject
         RemoteConfig = new RemoteConfigService(session.SessionToken);
         RemoteConfig.ConfigUpdated += ApplyRemoteConfig;
         ApplyRemoteConfig();
+        // The session monitor updates the plan: a change of plan re-applies the module locks.
+        Credits.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(CreditService.IsPaid)) ApplyRemoteConfig();
+        };
 
         _sessionMonitor = new SessionMonitor(_licensing, Credits, session.SessionToken);
         _sessionMonitor.SessionInvalidated += () =>
@@ -125,9 +130,10 @@ public partial class MainViewModel : ObservableObject
 
     /// <summary>
     /// Shows the module registered under <paramref name="key"/>, or the locked-feature dialog when the
-    /// remote config locks it. The navigation list and the Dashboard's quick actions both come here.
+    /// remote config locks it, and says whether it navigated. The navigation list and the Dashboard's
+    /// quick actions both come here.
     /// </summary>
-    public void NavigateTo(string key)
+    public bool NavigateTo(string key)
     {
         var item = NavItems.FirstOrDefault(n => n.Key == key);
         if (item is { IsLocked: true })
@@ -143,11 +149,12 @@ public partial class MainViewModel : ObservableObject
                     actionButtonText: "Upgrade to Pro", actionUrl: "https://vendor.example/pricing/");
             dialog.Owner = Application.Current.MainWindow;
             dialog.ShowDialog();
-            return;
+            return false;
         }
 
         CurrentPage = _pages.GetValueOrDefault(key);
         if (key == "Dashboard") Dashboard.Refresh();
+        return true;
     }
 
     [RelayCommand]

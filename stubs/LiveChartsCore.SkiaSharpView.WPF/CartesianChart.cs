@@ -1,6 +1,7 @@
 // Stand-in for CartesianChart of the LiveChartsCore.SkiaSharpView.WPF package, which this machine's
 // NuGet does not serve. It takes the same Series/XAxes/YAxes as the real control and draws each
-// series' values as a plain line from zero up to the largest value; axes are held, not drawn.
+// series' values as plain points joined by a line, from zero up to the largest value; a single value is
+// one point in the middle. Axes are held, not drawn.
 using System.Collections;
 using System.Windows;
 using System.Windows.Media;
@@ -48,12 +49,15 @@ public class CartesianChart : FrameworkElement
         {
             var values = (series.Values ?? Array.Empty<object>()).Cast<object>()
                 .Select(v => v is IConvertible c ? c.ToDouble(null) : 0).ToList();
-            if (values.Count < 2) continue;
+            if (values.Count == 0) continue;
             var max = Math.Max(1, values.Max());
             var points = values.Select((v, i) => new Point(
-                ActualWidth * i / (values.Count - 1), ActualHeight * (1 - v / max))).ToList();
-            for (var i = 1; i < points.Count; i++)
-                dc.DrawLine(pen, points[i - 1], points[i]);
+                values.Count == 1 ? ActualWidth / 2 : ActualWidth * i / (values.Count - 1), ActualHeight * (1 - v / max))).ToList();
+            for (var i = 0; i < points.Count; i++)
+            {
+                dc.DrawEllipse(pen.Brush, null, points[i], 3, 3);
+                if (i > 0) dc.DrawLine(pen, points[i - 1], points[i]);
+            }
         }
     }
 }
