@@ -67,6 +67,8 @@ namespace JALLETO.App
 
             // Deal-stage edits on the threads reach disk only through SaveThreads.
             mainWindow.Closed += (_, _) => viewModel.Outreach.SaveThreads();
+            // Typed cell edits in the Prospects and Sites grids likewise reach disk here.
+            mainWindow.Closed += (_, _) => { viewModel.EmailSender.Prospects.PersistLists(); viewModel.SiteAllocator.Sites.PersistData(); };
             // Closing the main window ends the app even if other windows are still open.
             mainWindow.Closed += (_, _) => Shutdown();
             MainWindow = mainWindow;

@@ -33,7 +33,8 @@ public partial class Lead : ObservableObject
 
     /// <summary>
     /// Four fixed names map to the observable properties, ignoring case. Any other name is an extra
-    /// field and reads as empty when absent. A null name throws.
+    /// field and reads as empty when absent. FirstName and LastName, when no such field exists,
+    /// read the first word of Name and the rest. A null name throws.
     /// </summary>
     public string GetField(string name)
     {
@@ -41,6 +42,8 @@ public partial class Lead : ObservableObject
         if (name.Equals("Email", StringComparison.OrdinalIgnoreCase)) return Email;
         if (name.Equals("Name", StringComparison.OrdinalIgnoreCase)) return Name;
         if (name.Equals("Status", StringComparison.OrdinalIgnoreCase)) return Status;
+        if ((name.Equals("FirstName", StringComparison.OrdinalIgnoreCase) || name.Equals("LastName", StringComparison.OrdinalIgnoreCase)) && !ExtraFields.ContainsKey(name))
+            return Name.Split(' ', 2, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ElementAtOrDefault(name.Equals("FirstName", StringComparison.OrdinalIgnoreCase) ? 0 : 1) ?? string.Empty;
         return ExtraFields.TryGetValue(name, out var v) ? v : string.Empty;
     }
 

@@ -1,14 +1,16 @@
 using System.Collections.ObjectModel;
+using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace JALLETO.App.Models;
 
-public class ProspectList
+public partial class ProspectList : ObservableObject
 {
     /// <summary>
     /// The Id is a GUID in "N" format: 32 hex digits with no dashes.
     /// </summary>
     public string Id { get; set; } = Guid.NewGuid().ToString("N");
-    public string Name { get; set; } = "New List";
+    [ObservableProperty]
+    private string _name = "New List";
     /// <summary>
     /// Local time, not UTC.
     /// </summary>

@@ -51,6 +51,8 @@ public partial class DailyRequestViewModel : ObservableObject
         _appSettings = appSettings;
         _sitesDatabase = sitesDatabase;
         RefreshAccounts();
+        foreach (var name in _sitesDatabase.UsageLog.Select(e => e.ClientName.Trim()).Distinct(StringComparer.OrdinalIgnoreCase))
+            KnownClientNames.Add(name);
 
         // The default messenger holds this recipient weakly, so the registration alone does not
         // keep the view model alive.
@@ -98,6 +100,7 @@ public partial class DailyRequestViewModel : ObservableObject
         double? minDr = ParseLeadingNumber(MinDr);
         double? minTraffic = ParseLeadingNumber(MinTraffic);
         string niche = NicheFilter.Trim();
+        string client = ClientName.Trim();
 
         // Queried live from the sites database each time, so Generate always
         // reflects whatever is currently loaded.
@@ -107,11 +110,15 @@ public partial class DailyRequestViewModel : ObservableObject
             .Where(s => minDr == null || (ParseLeadingNumber(s.Dr) is double dr && dr >= minDr))
             .Where(s => minTraffic == null || (ParseLeadingNumber(s.Traffic) is double tr && tr >= minTraffic))
             .Where(s => niche == "" || s.Niche.Contains(niche, StringComparison.OrdinalIgnoreCase))
+            // Sites already logged for this client are left out, the names compared as KnownClientNames does.
+            .Where(s => !_sitesDatabase.UsageLog.Any(e => e.SiteUrl == s.Url && e.ClientName.Trim().Equals(client, StringComparison.OrdinalIgnoreCase)))
             .Take(SitesNeeded)
             .ToList();
 
         foreach (var site in matches)
             GeneratedSites.Add(site);
+        _sitesDatabase.UsageLog.AddRange(matches.Select(s => new SiteUsageLogEntry { SiteUrl = s.Url, ClientName = client, EmailAccount = SelectedEmailAccount.EmailAddress }));
+        _sitesDatabase.PersistData();
 
         // Names are stored trimmed and compared ignoring case, so "Acme " and "acme" count as one.
         if (!KnownClientNames.Contains(ClientName.Trim(), StringComparer.OrdinalIgnoreCase))
@@ -121,7 +128,7 @@ public partial class DailyRequestViewModel : ObservableObject
             ? "No sites in the database match these filters."
             : matches.Count < SitesNeeded
                 ? $"Found only {matches.Count} of the {SitesNeeded} sites requested matching these filters."
-                : $"Found {matches.Count} matching site(s). Exclusion of previously-sent sites isn't wired up yet (Phase 3) — re-running this same request will show these same sites again for now.";
+                : $"Found {matches.Count} matching site(s) not yet sent to this client.";
     }
 
     [RelayCommand]

@@ -383,7 +383,7 @@ public partial class ProspectsViewModel : ObservableObject
     /// Copies the active list's column state (custom columns, fixed labels,
     /// hidden columns) back into it and saves all lists.
     /// </summary>
-    private void PersistLists()
+    public void PersistLists()
     {
         // Copies the view model's column state into whichever list is active at call time. It must
         // run only after that state was loaded from the same list, which OnActiveListChanged does
@@ -527,8 +527,6 @@ public partial class ProspectsViewModel : ObservableObject
         }
 
         ActiveList.Name = newName.Trim();
-        // Re-raised so bindings through ActiveList re-read the name.
-        OnPropertyChanged(nameof(ActiveList));
         PersistLists();
     }
 

@@ -30,6 +30,7 @@ public partial class SitesDatabaseViewModel : ObservableObject
     /// This is the loaded data's own collection, so edits here are what PersistData saves.
     /// </summary>
     public ObservableCollection<Site> Sites { get => _data.Sites; }
+    public List<SiteUsageLogEntry> UsageLog { get => _data.UsageLog; }
 
     // Single source of truth for the grid, pagination, search and filtering.
     public ICollectionView SitesView { get; }
@@ -236,7 +237,7 @@ public partial class SitesDatabaseViewModel : ObservableObject
         PageItems.Add(new PageItem { PageNumber = TotalPages, IsCurrent = CurrentPage == TotalPages });
     }
 
-    private void PersistData()
+    public void PersistData()
     {
         // The whole data object is written on each save, with the column list copied in its
         // current order.

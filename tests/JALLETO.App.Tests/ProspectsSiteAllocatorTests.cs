@@ -49,6 +49,15 @@ public class ProspectsSiteAllocatorTests
     }
 
     [Fact]
+    public void MergeTemplate_FirstAndLastName_ComeFromName_UnlessTheLeadHasThatField()
+    {
+        var lead = new Lead { Name = " Jo  van Dyke " };
+        Assert.Equal("Hi Jo van Dyke,", CampaignSendService.MergeTemplate("Hi {{FirstName}} {{LastName}},", lead));
+        lead.SetField("firstname", "Joanna");
+        Assert.Equal("Hi Joanna van Dyke,", CampaignSendService.MergeTemplate("Hi {{FirstName}} {{LastName}},", lead));
+    }
+
+    [Fact]
     public void ProspectListStore_Load_GivesAnEmptySet_ForCorruptOrNullFile()
     {
         Directory.CreateDirectory(Path.GetDirectoryName(ListsPath)!);
