@@ -18,8 +18,9 @@ public class TrackedEmail
     [JsonPropertyName("subject")]
     public string Subject { get; set; } = string.Empty;
 
+    /// <summary>The server sends UTC; it is kept in local time for display.</summary>
     [JsonPropertyName("sent_at")]
-    public DateTime SentAt { get; set; }
+    public DateTime SentAt { get; set => field = value.ToLocalTime(); }
 
     [JsonPropertyName("is_opened")]
     public bool IsOpened { get; set; }

@@ -9,8 +9,9 @@ namespace JALLETO.App.Services;
 /// </summary>
 public static class DeliverabilityChecker
 {
-    // The editor's HTML always carries one wrapper font, size and colour, and links have their own
-    // colour, so a plain body already shows two colours, one font and one size.
+    // The editor's HTML always carries one wrapper font, size and colour, and each run its own
+    // (inherited) colour, so a plain body already shows two colours, one font and one size. A
+    // link's colours (the anchor's and its text's) are not counted.
     private const int MaxPlainColors = 3;
     private const int MaxPlainFonts = 2;
     private const int MaxPlainSizes = 2;
@@ -36,7 +37,7 @@ public static class DeliverabilityChecker
                 var value = parts[1].Trim();
                 switch (parts[0].Trim().ToLowerInvariant())
                 {
-                    case "color": colors.Add(value); break;
+                    case "color": if (!node.AncestorsAndSelf("a").Any()) colors.Add(value); break;
                     case "font-family": fonts.Add(value); break;
                     case "font-size": sizes.Add(value); break;
                 }

@@ -724,7 +724,7 @@ public partial class CampaignsViewModel : ObservableObject
         }
         // Exact times are only validated for server-side follow-ups, the only path that builds a
         // schedule from them.
-        if (WizardFollowUpServerSideEnabled
+        if (WizardFollowUpEnabled && WizardFollowUpServerSideEnabled
             && WizardFollowUpSteps.Any(s => s.IsExactMode && s.ParsedExactDateTime is null))
         {
             WizardValidationMessage = "One of your follow-up steps has \"Exact date & time\" checked but an invalid time (expected HH:mm, e.g. 14:00) — fix it in Step 6 before starting.";
@@ -782,7 +782,8 @@ public partial class CampaignsViewModel : ObservableObject
         campaign.FollowUpFromDate = WizardFollowUpEnabled ? WizardFollowUpFrom : null;
         campaign.FollowUpToDate = WizardFollowUpEnabled ? WizardFollowUpTo : null;
         campaign.FollowUpTemplateId = WizardFollowUpTemplate?.Id;
-        campaign.FollowUpServerSideEnabled = WizardFollowUpServerSideEnabled;
+        // Unticking "Send follow-ups" greys out the server-side box and turns it off as well.
+        campaign.FollowUpServerSideEnabled = WizardFollowUpEnabled && WizardFollowUpServerSideEnabled;
         // Negative delay parts become 0, and ExactDateTime is kept only for exact-mode steps.
         campaign.FollowUpSteps = WizardFollowUpSteps.Select(s => new FollowUpStep
         {
@@ -863,7 +864,7 @@ public partial class CampaignsViewModel : ObservableObject
         // any one account marks the whole campaign as NOT server-side-confirmed (still saved and
         // still sending normally), and surfaces a visible warning instead of silently assuming
         // success.
-        if (WizardFollowUpServerSideEnabled)
+        if (campaign.FollowUpServerSideEnabled)
         {
             bool allConfirmed = true;
             List<string> failedAccounts = new();

@@ -113,6 +113,9 @@ public partial class TemplatesView : UserControl
         }
 
         // Only the open transition reloads the document; closing the editor leaves it untouched.
+        // The list is disabled while the editor is open, so another template is only opened
+        // after a close or save and always goes through this reload.
+        TemplateListPanel.IsEnabled = !_vm.IsEditorOpen;
         bool editorOpening = e.PropertyName == nameof(TemplatesViewModel.IsEditorOpen) && _vm.IsEditorOpen;
 
         if (editorOpening)

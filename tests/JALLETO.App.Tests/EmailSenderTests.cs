@@ -189,6 +189,36 @@ public class EmailSenderTests : IAsyncLifetime
     }
 
     [Fact]
+    public void Deliverability_EditorBodyWithAToolbarLinkAndAnImage_IsPenalisedOnlyForTheImage()
+    {
+        // As FlowDocumentHtmlConverter.ToHtml writes it: each run carries its inherited colour, the
+        // toolbar link its anchor colour and its Teal text.
+        const string text = "Hi {{FirstName}}, I read your piece on raised beds and thought our planting guide would suit your readers. ";
+        var html = "<div style=\"font-family:Arial,sans-serif;font-size:13px;color:#1F2430;\"><p style=\"margin:0 0 10px 0;text-align:left;\">"
+            + $"<span style=\"color:#000000;\">{text}</span><a href=\"https://site.test/\" style=\"color:#2E9C96;\"><span style=\"color:#008080;\">the guide</span></a>"
+            + "<img src=\"data:image/png;base64,iVBORw0KGgo=\" style=\"max-width:100%;\"/></p></div>";
+        var result = DeliverabilityChecker.Assess("Hi", html, text + "the guide");
+        Assert.Equal(new[] { "an image" }, result.Reasons);
+        Assert.Equal("low", result.RiskLevel);
+    }
+
+    [Fact]
+    public async Task Tracker_SentAndOpenedTimes_ComeBackInLocalTime()
+    {
+        var tracking = new TrackingSettings { ServerBaseUrl = _url, ApiKey = ApiKey };
+        var tracker = new EmailTrackerService();
+        await tracker.RegisterSentEmailAsync(tracking, "t1", "c1", "me@sender.test", "ann@site.test", "Hi", CancellationToken.None, "sent", "", "tok");
+        (await Http.GetAsync($"{_url}/track.php?id=t1&campaign=c1")).Dispose();
+        var sentAt = Assert.Single(await tracker.GetCampaignEmailsAsync(tracking, "c1")).SentAt;
+        var openedAt = Assert.Single(await tracker.GetEmailOpensAsync(tracking, "t1")).OpenedAt;
+        foreach (var time in new[] { sentAt, openedAt })
+        {
+            Assert.Equal(DateTimeKind.Local, time.Kind);
+            Assert.InRange(DateTime.Now - time, TimeSpan.Zero, TimeSpan.FromMinutes(1));
+        }
+    }
+
+    [Fact]
     public void TimeEstimator_CountsDelaysBetweenSends_OrDaysWhenOverTheDailyLimit()
     {
         Assert.Equal(string.Empty, CampaignTimeEstimator.Estimate(0, 1, 30, 60, null));
