@@ -6,9 +6,11 @@ using JALLETO.App.Models;
 namespace JALLETO.App.Services;
 
 /// <summary>
-/// Keeps <c>email_history.txt</c> in the email-history folder: one <c>=== CONVERSATION n ===</c>
-/// block per deal thread, its turns under <c>--- YOU ---</c> / <c>--- PUBLISHER ---</c>, which is
-/// the format <see cref="TrainingExampleService.BuildTonePrimer"/> reads back as tone examples.
+/// Logs each thread to its own folder (named by the thread id) under the email-history folder, and
+/// keeps <c>email_history.txt</c> there to the threads a publisher replied to: one
+/// <c>=== CONVERSATION n ===</c> block per deal thread, its turns under <c>--- YOU ---</c> /
+/// <c>--- PUBLISHER ---</c>, which is the format <see cref="TrainingExampleService.BuildTonePrimer"/>
+/// reads back as tone examples.
 /// </summary>
 public class EmailHistoryLogger
 {
@@ -18,9 +20,10 @@ public class EmailHistoryLogger
         new(@"^===\s*CONVERSATION\s*\d+\s*===[ \t]*$", RegexOptions.Compiled | RegexOptions.Multiline);
 
     /// <summary>
-    /// Writes the thread as it stands now: its block (found by the "Thread:" line) is replaced, or
-    /// added at the end for a new thread, and the blocks are renumbered. A blank folder logs
-    /// nothing, and a file error is swallowed so that logging never fails a send.
+    /// Writes the thread as it stands now to its own folder; in the shared file its block (found by
+    /// the "Thread:" line) is replaced, or added at the end for a new thread, and the blocks are
+    /// renumbered. A blank folder logs nothing, and a file error is swallowed so that logging never
+    /// fails a send.
     /// </summary>
     public void LogThreadSnapshot(string? historyFolderPath, DealThread thread)
     {
@@ -36,9 +39,13 @@ public class EmailHistoryLogger
                 : new List<string>();
 
             var snapshot = BuildBlock(thread);
+            var threadFolder = Directory.CreateDirectory(Path.Combine(historyFolderPath, thread.Id)).FullName;
+            File.WriteAllText(Path.Combine(threadFolder, FileName), $"=== CONVERSATION 1 ===\n{snapshot}\n\n");
             var index = blocks.FindIndex(b => b.StartsWith($"Thread: {thread.Id}\n", StringComparison.Ordinal));
             if (index >= 0) blocks[index] = snapshot;
             else blocks.Add(snapshot);
+            // The tone primer reads this file, so an outreach-only thread stays out of it.
+            blocks.RemoveAll(b => !b.Contains("\n--- PUBLISHER ---\n", StringComparison.Ordinal));
 
             var sb = new StringBuilder();
             for (int i = 0; i < blocks.Count; i++)

@@ -44,7 +44,9 @@ public partial class DealPipelineViewModel : ObservableObject
     {
         ActiveFilter = status;
         // The view does not re-run its filter when ActiveFilter changes; without this the visible
-        // list keeps the old stage.
+        // list keeps the old stage. An open NOTE edit is committed first, as Refresh refuses to run
+        // during one.
+        ((IEditableCollectionView)ThreadsView).CommitEdit();
         ThreadsView.Refresh();
     }
 

@@ -405,8 +405,8 @@ public partial class OutreachSendViewModel : ObservableObject
 
         foreach (var candidate in selected)
         {
-            // Cancellation is checked only between rows. Rows after the break keep their earlier
-            // status and are not counted as skipped.
+            // Cancellation is checked between rows here and during a send by the catch below. Rows
+            // after the break keep their earlier status and are not counted as skipped.
             if (token.IsCancellationRequested)
             {
                 break;
@@ -426,13 +426,24 @@ public partial class OutreachSendViewModel : ObservableObject
             // it.
             StatusMessage = $"Sending {sent + failed + 1} of {selected.Count}...";
 
-            var (thread, error) = await sendService.SendOneAsync(
-                SelectedAccount,
-                candidate,
-                SubjectTemplate,
-                BodyTemplate,
-                _appSettings.EmailHistoryFolderPath,
-                token);
+            DealThread? thread;
+            string error;
+            try
+            {
+                (thread, error) = await sendService.SendOneAsync(
+                    SelectedAccount,
+                    candidate,
+                    SubjectTemplate,
+                    BodyTemplate,
+                    _appSettings.EmailHistoryFolderPath,
+                    token);
+            }
+            catch (OperationCanceledException)
+            {
+                // Stop pressed mid-send: the row is neither sent nor failed, and the run ends.
+                candidate.SendStatus = "Stopped";
+                break;
+            }
 
             if (thread is not null)
             {

@@ -133,18 +133,34 @@ public class OutreachNegotiationTests
             Date = DateTime.Now.AddHours(-1)
         });
         logger.LogThreadSnapshot(folder, thread);
-        logger.LogThreadSnapshot(folder, new DealThread { Messages = { new ThreadMessage { Body = "Hello Bob, any guest post slots?" } } });
         logger.LogThreadSnapshot(null, thread);
 
         var path = Path.Combine(folder, "email_history.txt");
         var text = File.ReadAllText(path);
-        Assert.Contains("=== CONVERSATION 2 ===", text);
-        Assert.DoesNotContain("=== CONVERSATION 3 ===", text);
+        Assert.Contains("=== CONVERSATION 1 ===", text);
+        Assert.DoesNotContain("=== CONVERSATION 2 ===", text);
 
         var primer = TrainingExampleService.BuildTonePrimer(path);
         Assert.Equal(
-            "SENDER: Hi Ann, could I write a guest post for blog.test?\nPUBLISHER: Sure, it's $120.\n\nSENDER: Hello Bob, any guest post slots?",
+            "SENDER: Hi Ann, could I write a guest post for blog.test?\nPUBLISHER: Sure, it's $120.",
             primer.Replace("\r\n", "\n"));
+    }
+
+    [Fact]
+    public void HistoryLog_KeepsEachThreadInItsOwnFolder_AndOnlyRepliedThreadsInTheTonePrimer()
+    {
+        var folder = Path.Combine(TestEnvironment.ConfigHome, "history-" + Guid.NewGuid().ToString("N"));
+        var logger = new EmailHistoryLogger();
+        var replied = new DealThread { Messages = { new ThreadMessage { Body = "Hi Ann, a guest post?" } } };
+        replied.Messages.Add(new ThreadMessage { Direction = MessageDirection.Inbound, Body = "Sure, $90.", Date = DateTime.Now });
+        var outreachOnly = new DealThread { Messages = { new ThreadMessage { Body = "Hello Bob, any guest post slots?" } } };
+        logger.LogThreadSnapshot(folder, replied);
+        logger.LogThreadSnapshot(folder, outreachOnly);
+
+        Assert.Equal("SENDER: Hello Bob, any guest post slots?",
+            TrainingExampleService.BuildTonePrimer(Path.Combine(folder, outreachOnly.Id, "email_history.txt")));
+        Assert.Equal("SENDER: Hi Ann, a guest post?\nPUBLISHER: Sure, $90.",
+            TrainingExampleService.BuildTonePrimer(Path.Combine(folder, "email_history.txt")).Replace("\r\n", "\n"));
     }
 
     [Fact]
