@@ -50,8 +50,8 @@ public class DomainCrawler
     /// <summary>
     /// A site whose homepage cannot be fetched is InvalidDomain, with the failure reason in Note. A
     /// site with addresses is Found with the best one; Find All Emails also lists every address,
-    /// best first, while Best Match Only stops following pages once an address on the site's own
-    /// domain is known. Cancellation throws.
+    /// best first, while Best Match Only skips the pages whose addresses could not outscore the
+    /// best one known. Cancellation throws.
     /// </summary>
     public async Task<CrawlOutcome> CrawlAsync(string domain, ScanMode mode, CancellationToken ct)
     {
@@ -98,13 +98,14 @@ public class DomainCrawler
         ct.ThrowIfCancellationRequested();
         var categories = CategoryDetector.CombineWithFallback(primary, fallback);
 
-        bool Done() => mode == ScanMode.BestMatchOnly && found.Keys.Any(e => EmailScorer.IsSameSite(e, baseUri.Host));
+        bool Done(SourceLocation next) => mode == ScanMode.BestMatchOnly && found.Values.Any(e => e.RawScore > _scorer.MaxScoreFrom(next));
 
         var links = (homeDoc.DocumentNode.SelectNodes("//a[@href]") ?? Enumerable.Empty<HtmlNode>())
             .Select(a => (Uri: InternalLink(baseUri, a.GetAttributeValue("href", string.Empty)), Text: HtmlEntity.DeEntitize(a.InnerText) ?? string.Empty))
             .Where(l => l.Uri is not null)
             .Select(l => (Url: l.Uri!, Kind: KindOf(l.Uri!.AbsolutePath + " " + l.Text)))
-            .Where(l => l.Kind is not null && visited.Add(Normalize(l.Url)))
+            .Where(l => l.Kind is not null && !visited.Contains(Normalize(l.Url)))
+            .DistinctBy(l => Normalize(l.Url))
             .GroupBy(l => l.Kind!.Value)
             .OrderBy(g => Array.FindIndex(PageKinds, k => k.Source == g.Key))
             .SelectMany(g => g.Take(MaxPagesPerKind))
@@ -113,7 +114,8 @@ public class DomainCrawler
 
         foreach (var (url, kind) in links)
         {
-            if (Done()) break;
+            if (Done(kind!.Value)) continue;
+            visited.Add(Normalize(url));
             var page = await FetchAsync(url.ToString(), ct).ConfigureAwait(false);
             if (page.Body is not null)
                 Add(ExtractEmails(Load(page.Body), _ => kind!.Value), page.Url);
@@ -123,7 +125,7 @@ public class DomainCrawler
         {
             foreach (var url in await SitemapPagesAsync(homeUrl, baseUri, visited, ct).ConfigureAwait(false))
             {
-                if (Done()) break;
+                if (Done(SourceLocation.SitemapFallback)) break;
                 var page = await FetchAsync(url.ToString(), ct).ConfigureAwait(false);
                 if (page.Body is not null)
                     Add(ExtractEmails(Load(page.Body), _ => SourceLocation.SitemapFallback), page.Url);

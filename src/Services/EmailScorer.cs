@@ -40,6 +40,10 @@ public class EmailScorer
         return new ScoredEmail(email, source, sourcePageUrl, raw, confidence);
     }
 
+    /// <summary>The highest score an address found in <paramref name="source"/> can reach.</summary>
+    public double MaxScoreFrom(SourceLocation source) => _settings.DomainMatchBonus + _settings.PrefixQualityBonus
+        + _settings.ShortLocalPartMaxBonus + _settings.SourceLocationWeights.GetValueOrDefault(source);
+
     /// <summary>
     /// True when the address's domain is the site's host, ignoring "www." and case, or one is a
     /// subdomain of the other (info@example.com on blog.example.com).

@@ -61,6 +61,7 @@ namespace JALLETO.App.Views
             "SOURCE" => row.SourceLabel,
             "CONFIDENCE" => row.Status == DiscoveryStatus.Found ? $"{row.ConfidenceScore:F0}%" : string.Empty,
             "STATUS" => string.IsNullOrWhiteSpace(row.Note) ? row.Status.ToString() : row.Note!,
+            "DR" => row.DomainRatingLabel,
             _ => string.Empty,
         };
 

@@ -89,6 +89,74 @@ public class DiscoveryVerificationTests
         Assert.Contains(nameof(FetchFailureReason.ConnectionFailed), invalid.Note);
     }
 
+    /// <summary>
+    /// A bare HTTP server on 127.0.0.1 that ignores the Host header, so a test can crawl "localhost"
+    /// and name@x.localhost is on the site's own domain. A null page sends its headers, then stalls.
+    /// </summary>
+    private static string RawSite(Func<string, string?> page)
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                var client = await listener.AcceptTcpClientAsync();
+                _ = Task.Run(async () =>
+                {
+                    using var stream = client.GetStream();
+                    var body = page((await new StreamReader(stream).ReadLineAsync())!.Split(' ')[1]);
+                    await stream.WriteAsync(Encoding.UTF8.GetBytes($"HTTP/1.1 200 OK\r\nConnection: close\r\nContent-Length: {body?.Length ?? 99}\r\n\r\n{body}"));
+                    await Task.Delay(body is null ? 30_000 : 0);
+                });
+            }
+        });
+        return $"http://localhost:{((IPEndPoint)listener.LocalEndpoint).Port}";
+    }
+
+    [Fact]
+    public async Task Fetch_GivesUpOnABodyThatStalls_AfterTheRequestTimeout()
+    {
+        using var fetch = new HttpFetchService(TimeSpan.FromSeconds(1));
+        var result = await fetch.FetchWithFallbackAsync(RawSite(_ => null) + "/", CancellationToken.None).WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal(FetchFailureReason.Timeout, result.FailureReason);
+    }
+
+    [Fact]
+    public async Task Crawler_BestMatchReportsTheBestScoringAddress_NotTheFirstOnTheOwnDomain()
+    {
+        var site = RawSite(path => path switch
+        {
+            "/" => """<nav><a href="/contact">Contact</a></nav><p>By john.smith.author@news.localhost</p>""",
+            "/contact" => "<p>editor@news.localhost</p>",
+            _ => "",
+        });
+        using var fetch = new HttpFetchService(TimeSpan.FromSeconds(10));
+        var best = await NewCrawler(fetch).CrawlAsync(site, ScanMode.BestMatchOnly, CancellationToken.None);
+        Assert.Equal("editor@news.localhost", best.Best!.Email);
+    }
+
+    [Fact]
+    public async Task Crawler_ReachesAContactPageCutByThePerKindLimit_ThroughTheSitemap()
+    {
+        using var site = new LocalHttpServer((path, _) => path switch
+        {
+            "/" => (200, "text/html", """<nav><a href="/advertise">Advertise</a> <a href="/partners">Partners</a> <a href="/contact">Contact</a></nav>"""),
+            "/sitemap.xml" => (200, "application/xml", "<urlset><url><loc>/contact</loc></url></urlset>"),
+            "/contact" => (200, "text/html", "<p>editor@site.test</p>"),
+            _ => (200, "text/html", ""),
+        });
+        using var fetch = new HttpFetchService(TimeSpan.FromSeconds(10));
+        var outcome = await NewCrawler(fetch).CrawlAsync(site.BaseUrl, ScanMode.BestMatchOnly, CancellationToken.None);
+        Assert.Equal("editor@site.test", outcome.Best!.Email);
+    }
+
+    [Fact]
+    public async Task MxLookup_ThrowsOperationCanceled_WhenItsTokenIsCancelled()
+    {
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => new DnsMxResolver().ResolveAsync("example.com", new CancellationToken(true)));
+    }
+
     [Fact]
     public void Scorer_AppliesDomainPrefixLengthAndSourceRules()
     {
