@@ -112,10 +112,10 @@ public partial class TemplatesView : UserControl
             return;
         }
 
-        // Only the open transition reloads the document; closing the editor leaves it untouched.
         // The list is disabled while the editor is open, so another template is only opened
-        // after a close or save and always goes through this reload.
+        // after a close or save and always goes through the reload below.
         TemplateListPanel.IsEnabled = !_vm.IsEditorOpen;
+        // Only the open transition reloads the document; closing the editor leaves it untouched.
         bool editorOpening = e.PropertyName == nameof(TemplatesViewModel.IsEditorOpen) && _vm.IsEditorOpen;
 
         if (editorOpening)
