@@ -92,11 +92,22 @@ public static class ResizablePanelSplitter
         {
             splitter.Loaded += OnSplitterLoaded;
             splitter.PreviewMouseLeftButtonDown += OnPreviewMouseLeftButtonDown;
+            // Enabled again after loading: Loaded won't fire, so the clamp is hooked here.
+            if (splitter.IsLoaded)
+            {
+                OnSplitterLoaded(splitter, new RoutedEventArgs());
+            }
         }
         else
         {
             splitter.Loaded -= OnSplitterLoaded;
             splitter.PreviewMouseLeftButtonDown -= OnPreviewMouseLeftButtonDown;
+            // Disabling also unhooks the stored clamp from the grid.
+            if (splitter.GetValue(LayoutHandlerProperty) is EventHandler old && splitter.Parent is Grid grid)
+            {
+                grid.LayoutUpdated -= old;
+            }
+            splitter.ClearValue(LayoutHandlerProperty);
         }
     }
 

@@ -9,6 +9,7 @@ namespace JALLETO.App.Services;
 public class NetworkStatusService : IDisposable
 {
     private readonly Timer _timer;
+    private readonly NetworkAvailabilityChangedEventHandler _availabilityChanged;
     /// <summary>
     /// Skips a check while one is running, since the timer and the network-change event can both
     /// start one.
@@ -23,7 +24,8 @@ public class NetworkStatusService : IDisposable
 
     public NetworkStatusService()
     {
-        NetworkChange.NetworkAvailabilityChanged += (_, _) => _ = CheckAsync();
+        _availabilityChanged = (_, _) => _ = CheckAsync();
+        NetworkChange.NetworkAvailabilityChanged += _availabilityChanged;
         // A zero due time runs the first check at once. The 3 s ping timeout keeps each check
         // inside the 12 s period.
         _timer = new Timer(_ => _ = CheckAsync(), null, TimeSpan.Zero, TimeSpan.FromSeconds(12));
@@ -69,6 +71,8 @@ public class NetworkStatusService : IDisposable
 
     public void Dispose()
     {
+        // The event is static, so the handler is removed here or it keeps this instance alive.
+        NetworkChange.NetworkAvailabilityChanged -= _availabilityChanged;
         _timer.Dispose();
     }
 }

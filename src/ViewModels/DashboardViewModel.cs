@@ -189,9 +189,9 @@ public partial class DashboardViewModel : ObservableObject
             .Where(c => cutoff is null || c.CreatedDate >= cutoff)
             .ToList();
         HeroCampaignsRun = campaigns.Count;
-        // The dates passed in are already cut to the selected range, so with Last 24 hours only
-        // the bars inside that window can be non-zero.
-        FillSparkline(HeroCampaignsSparkline, campaigns.Select(c => c.CreatedDate), BlueColor);
+        // The sparkline takes every campaign, not the range-cut list, so its 7 days stay filled
+        // whatever range is selected.
+        FillSparkline(HeroCampaignsSparkline, _emailSender.Campaigns.Campaigns.Select(c => c.CreatedDate), BlueColor);
 
         // A deal counts as closed in range when its last activity falls inside the range, not its
         // creation date.
@@ -199,7 +199,7 @@ public partial class DashboardViewModel : ObservableObject
             .Where(t => t.Status == ThreadStatus.DealDone && (cutoff is null || t.LastActivityDate >= cutoff))
             .ToList();
         HeroDealsClosed = closedThreads.Count;
-        FillSparkline(HeroDealsSparkline, closedThreads.Select(t => t.LastActivityDate), GreenColor);
+        FillSparkline(HeroDealsSparkline, _outreach.AllThreads.Where(t => t.Status == ThreadStatus.DealDone).Select(t => t.LastActivityDate), GreenColor);
     }
 
     /// <summary>
