@@ -23,8 +23,13 @@ public class CampaignSendService
         _licensing = licensing ?? new LicensingService("https://licence-server.example/licensing");
     }
 
-    public static string MergeTemplate(string template, Lead lead) =>
-        PlaceholderPattern.Replace(template, match => lead.GetField(match.Groups[1].Value.Trim()));
+    /// <summary>An HTML template gets its values HTML-encoded, so a lead's text can't add or break markup.</summary>
+    public static string MergeTemplate(string template, Lead lead, bool encodeHtml = false) =>
+        PlaceholderPattern.Replace(template, match =>
+        {
+            var value = lead.GetField(match.Groups[1].Value.Trim());
+            return encodeHtml ? System.Net.WebUtility.HtmlEncode(value) : value;
+        });
 
     public async Task RunAsync(
         List<Lead> leads,
@@ -109,7 +114,7 @@ public class CampaignSendService
 
                 isFirst = false;
                 var subject = MergeTemplate(subjectTemplate, lead);
-                var html = MergeTemplate(htmlBodyTemplate, lead);
+                var html = MergeTemplate(htmlBodyTemplate, lead, encodeHtml: true);
                 var plain = MergeTemplate(plainBodyTemplate, lead);
 
                 string? trackingId = null;
@@ -165,7 +170,7 @@ public class CampaignSendService
                         foreach (var step in followUp.Steps)
                         {
                             var fuSubject = MergeTemplate(step.SubjectTemplate, lead);
-                            var fuHtml = MergeTemplate(step.HtmlBodyTemplate, lead);
+                            var fuHtml = MergeTemplate(step.HtmlBodyTemplate, lead, encodeHtml: true);
                             var fuPlain = MergeTemplate(step.PlainBodyTemplate, lead);
                             // Follow-ups are scheduled only after a successful send, from the same
                             // account, once per step, and carry the same tracking id.

@@ -9,10 +9,10 @@ namespace JALLETO.App.Services;
 /// </summary>
 public static class DeliverabilityChecker
 {
-    // The editor's HTML always carries one wrapper font, size and colour, and each run its own
-    // (inherited) colour, so a plain body already shows two colours, one font and one size. A
-    // link's colours (the anchor's and its text's) are not counted.
-    private const int MaxPlainColors = 3;
+    // The editor's HTML always carries one wrapper font, size and colour, so a plain body already
+    // shows one colour, one font and one size. A link's colours (the anchor's and its text's) are
+    // not counted.
+    private const int MaxPlainColors = 2;
     private const int MaxPlainFonts = 2;
     private const int MaxPlainSizes = 2;
     private const int MaxPlainLinks = 3;

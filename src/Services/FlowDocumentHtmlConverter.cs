@@ -204,9 +204,9 @@ public static class FlowDocumentHtmlConverter
     {
         var sb = new StringBuilder();
 
-        // Weight, style, decorations and foreground are read as effective values, including ones
-        // inherited from parents. A Run inside a Bold element therefore also gets
-        // font-weight:bold. Family and size below read only local values.
+        // Weight, style and decorations are read as effective values, including ones inherited
+        // from parents. A Run inside a Bold element therefore also gets font-weight:bold.
+        // Foreground, family and size below read only local values.
         if (inline.FontWeight == FontWeights.Bold)
         {
             sb.Append("font-weight:bold;");
@@ -221,7 +221,9 @@ public static class FlowDocumentHtmlConverter
             sb.Append("text-decoration:underline;");
         }
 
-        if (inline.Foreground is SolidColorBrush fg)
+        // Foreground is inherited and always set (the editor's or a default brush), so only a
+        // colour set on this inline is emitted; the rest takes the wrapper's or the link's colour.
+        if (inline.ReadLocalValue(TextElement.ForegroundProperty) is SolidColorBrush fg)
         {
             sb.Append($"color:{ToHex(fg.Color)};");
         }
@@ -368,6 +370,10 @@ public static class FlowDocumentHtmlConverter
             case HtmlNodeType.Comment:
                 return;
             case HtmlNodeType.Text:
+                // Source formatting (newlines and indentation between blocks) before any content
+                // of the paragraph is dropped, or it would flush as a blank paragraph. &nbsp; is
+                // still encoded here, so <p>&nbsp;</p> keeps its blank line.
+                if (cursor.Inlines.Count == 0 && string.IsNullOrWhiteSpace(node.InnerText)) return;
                 WalkInline(cursor.Inlines, node, fmt);
                 return;
             case HtmlNodeType.Element:

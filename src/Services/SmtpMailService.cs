@@ -92,7 +92,10 @@ public class SmtpMailService
         }
         catch (ParseException)
         {
-            return new SendResult(false, string.Empty, $"Invalid recipient email address: \"{toAddress}\"");
+            // The From address is parsed first, so a recipient that parses means the sender failed.
+            return new SendResult(false, string.Empty, MailboxAddress.TryParse(toAddress, out _)
+                ? $"Invalid sender email address: \"{(string.IsNullOrWhiteSpace(fromAddress) ? account.EmailAddress : fromAddress)}\""
+                : $"Invalid recipient email address: \"{toAddress}\"");
         }
         catch (Exception ex)
         {
@@ -150,7 +153,10 @@ public class SmtpMailService
         }
         catch (ParseException)
         {
-            return new SendResult(false, string.Empty, $"Invalid recipient email address: \"{toAddress}\"");
+            // The From address is parsed first, so a recipient that parses means the sender failed.
+            return new SendResult(false, string.Empty, MailboxAddress.TryParse(toAddress, out _)
+                ? $"Invalid sender email address: \"{(string.IsNullOrWhiteSpace(fromAddress) ? account.EmailAddress : fromAddress)}\""
+                : $"Invalid recipient email address: \"{toAddress}\"");
         }
         catch (Exception ex)
         {

@@ -21,6 +21,8 @@ public partial class AllCampaignsViewModel : ObservableObject
     private readonly EmailTrackerService _service;
     private readonly ObservableCollection<Campaign> _campaigns;
     private List<AllCampaignsEmailRow> _allRows = [];
+    // Bumped by each fetch, so only the latest one's rows are shown.
+    private int _loadGeneration;
 
     /// <summary>
     /// Holds only the rows for the checked accounts, copied from _allRows; the tab, Find and Min
@@ -176,7 +178,10 @@ public partial class AllCampaignsViewModel : ObservableObject
             return;
 
         IsLoading = true;
+        var generation = ++_loadGeneration;
         var results = await _service.GetAllEmailsAsync(_appSettings.Tracking, SelectedTimeRange, CustomFromDate, CustomToDate, sessionToken: _sessionToken);
+        // A slower, older fetch is dropped; the newer one fills the grid and clears IsLoading.
+        if (generation != _loadGeneration) return;
 
         // Resolve each email's campaign id to the local campaign name for display.
         foreach (var row in results)

@@ -148,8 +148,12 @@ public partial class SendingAccountsViewModel : ObservableObject
         if (account.FollowUpCredentialSynced)
         {
             // Only accounts whose credential was synced call the server. This runs before the
-            // local entry is removed.
-            await _followUpScheduling.RevokeCredentialAsync(_sessionToken, account.EmailAddress);
+            // local entry is removed, and a failed revoke keeps the entry so removal can be retried.
+            if (!await _followUpScheduling.RevokeCredentialAsync(_sessionToken, account.EmailAddress))
+            {
+                StatusMessage = "Couldn't reach the server to revoke this account's Auto Follow-Up — try removing it again in a moment.";
+                return;
+            }
         }
 
         _accountService.RemoveAccount(_appSettings, account.EmailAddress);

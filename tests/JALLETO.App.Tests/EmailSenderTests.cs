@@ -182,6 +182,8 @@ public class EmailSenderTests : IAsyncLifetime
         Assert.True(heavy.Flagged);
         Assert.Equal("medium", heavy.RiskLevel);
         Assert.Equal(new[] { "4 text colours", "4 fonts", "4 font sizes" }, heavy.Reasons);
+        var twoColours = DeliverabilityChecker.Assess("Hi", wrapper + "<p><span style=\"color:#FF0000;\">Sale</span> <span style=\"color:#0000FF;\">now</span></p></div>", "Sale now");
+        Assert.Equal(new[] { "3 text colours" }, twoColours.Reasons);
 
         var images = DeliverabilityChecker.Assess("Hi", wrapper + "<img src=\"a\"/><img src=\"b\"/><img src=\"c\"/><img src=\"d\"/></div>", "Look");
         Assert.Equal("high", images.RiskLevel);
@@ -191,11 +193,11 @@ public class EmailSenderTests : IAsyncLifetime
     [Fact]
     public void Deliverability_EditorBodyWithAToolbarLinkAndAnImage_IsPenalisedOnlyForTheImage()
     {
-        // As FlowDocumentHtmlConverter.ToHtml writes it: each run carries its inherited colour, the
-        // toolbar link its anchor colour and its Teal text.
+        // As FlowDocumentHtmlConverter.ToHtml writes it: runs of the default colour unstyled, a
+        // link with its anchor colour and a colour set on its text.
         const string text = "Hi {{FirstName}}, I read your piece on raised beds and thought our planting guide would suit your readers. ";
         var html = "<div style=\"font-family:Arial,sans-serif;font-size:13px;color:#1F2430;\"><p style=\"margin:0 0 10px 0;text-align:left;\">"
-            + $"<span style=\"color:#000000;\">{text}</span><a href=\"https://site.test/\" style=\"color:#2E9C96;\"><span style=\"color:#008080;\">the guide</span></a>"
+            + $"{text}<a href=\"https://site.test/\" style=\"color:#2E9C96;\"><span style=\"color:#008080;\">the guide</span></a>"
             + "<img src=\"data:image/png;base64,iVBORw0KGgo=\" style=\"max-width:100%;\"/></p></div>";
         var result = DeliverabilityChecker.Assess("Hi", html, text + "the guide");
         Assert.Equal(new[] { "an image" }, result.Reasons);
