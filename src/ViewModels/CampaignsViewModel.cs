@@ -74,6 +74,9 @@ public partial class CampaignsViewModel : ObservableObject
     [ObservableProperty] private string _detailEmailSearchText = string.Empty;
     [ObservableProperty] private TrackedEmail? _detailVisitsForEmail;
     [ObservableProperty] private bool _isDetailVisitsOpen;
+    /// <summary>Raised by every ShowDetailVisits call, so a fetch that returns after a newer one
+    /// started can tell that its open events are stale.</summary>
+    private int _detailVisitsRun;
     [ObservableProperty] private int _detailFilteredCount;
 
     public bool IsDetailAllTab => DetailTab == CampaignDetailEmailTab.All;
@@ -369,10 +372,13 @@ public partial class CampaignsViewModel : ObservableObject
     {
         // Without a tracking id there is nothing to query, so the visits panel stays closed.
         if (email is null || string.IsNullOrWhiteSpace(email.TrackingId)) return;
+        int run = ++_detailVisitsRun;
         DetailVisitsForEmail = email;
         IsDetailVisitsOpen = true;
         DetailVisits.Clear();
         List<EmailOpenEvent> opens = await _tracker.GetEmailOpensAsync(_appSettings.Tracking, email.TrackingId);
+        // A visits panel closed or reopened meanwhile gets none of this fetch's open events.
+        if (run != _detailVisitsRun || DetailVisitsForEmail != email) return;
         foreach (EmailOpenEvent o in opens) DetailVisits.Add(o);
     }
 
@@ -526,8 +532,11 @@ public partial class CampaignsViewModel : ObservableObject
         foreach (EmailAccount account in _appSettings.EmailAccounts.Where(a => a.IsConnected))
             WizardAccounts.Add(BuildSelectableAccount(account));
         WizardSelectedTemplate = AvailableTemplates.FirstOrDefault();
-        // Setting the list fills WizardLeads through OnWizardSelectedListChanged.
+        // Setting the list fills WizardLeads through OnWizardSelectedListChanged. That handler does
+        // not fire when the same list is still selected from an earlier wizard, so it is called
+        // here as well to drop that wizard's added or removed leads.
         WizardSelectedList = AvailableLists.FirstOrDefault();
+        OnWizardSelectedListChanged(WizardSelectedList);
         WizardMinDelay = _appSettings.LastUsedMinDelaySeconds;
         WizardMaxDelay = _appSettings.LastUsedMaxDelaySeconds;
         WizardTrackingEnabled = false;
@@ -794,8 +803,10 @@ public partial class CampaignsViewModel : ObservableObject
             ExactDateTime = s.IsExactMode ? s.ParsedExactDateTime : null,
             TemplateId = s.Template?.Id,
         }).ToList();
-        // Example: 12 already sent plus 30 leads in the wizard gives a snapshot of 42.
-        campaign.TotalLeadsSnapshot = campaign.SentCount + WizardLeads.Count;
+        // Wizard leads already sent to are in SentCount, so only the rest are added. Example: 12
+        // already sent plus 30 wizard leads not yet sent to gives a snapshot of 42.
+        campaign.TotalLeadsSnapshot = campaign.SentCount
+            + WizardLeads.Count(l => !alreadySent.Contains(l.Email, StringComparer.OrdinalIgnoreCase));
 
         if (isNew)
         {
@@ -1054,10 +1065,11 @@ public partial class CampaignsViewModel : ObservableObject
                 _runningSends.Remove(campaign.Id);
         }
 
-        // Pause and Cancel set the status before cancelling the token. A run that ends while still
-        // Sending therefore finished on its own and becomes Completed, while Paused or Cancelled
-        // is left as it is.
-        if (campaign.Status == CampaignStatus.Sending)
+        // Pause and Cancel set the status before cancelling the token, and a newer run of the same
+        // campaign sets Sending again before cancelling this one. Only a run whose token was never
+        // cancelled and that ends while still Sending finished on its own and becomes Completed;
+        // Paused, Cancelled or a newer run's Sending is left as it is.
+        if (campaign.Status == CampaignStatus.Sending && !cts.IsCancellationRequested)
         {
             campaign.Status = CampaignStatus.Completed;
             _activityLog?.Report($"Campaign \"{campaign.Name}\" completed — {campaign.SentCount} sent, {campaign.BounceCount + campaign.OperationalFailureCount} failed", ActivityState.Success);

@@ -89,6 +89,11 @@ public partial class EmailTrackerViewModel : ObservableObject
     [ObservableProperty] private bool _isVisitsOpen;
     public ObservableCollection<EmailOpenEvent> Visits { get; } = new();
 
+    // Raised by every SelectAccount and ShowVisits call, so a fetch that returns after a newer
+    // one started can tell that its result is stale.
+    private int _selectAccountRun;
+    private int _showVisitsRun;
+
     public EmailTrackerViewModel(
         AppSettings appSettings,
         SettingsService settingsService,
@@ -171,7 +176,8 @@ public partial class EmailTrackerViewModel : ObservableObject
         // changing a collection while it is being enumerated throws.
         var rows = ConnectedAccounts.ToList();
         // The selection is captured once, so the email list applied below belongs to whichever
-        // account was selected when the poll started.
+        // account was selected when the poll started, and is only applied if that account is
+        // still selected when the poll ends.
         var selectedEmail = SelectedAccount?.EmailAddress;
         var totalOpenCount = 0;
         List<TrackedEmail>? selectedAccountEmails = null;
@@ -200,7 +206,8 @@ public partial class EmailTrackerViewModel : ObservableObject
         // Kept for ToggleBell and MarkAllAsRead, which save it as the global seen baseline.
         _lastPolledTotalOpenCount = totalOpenCount;
 
-        if (selectedAccountEmails is not null)
+        if (selectedAccountEmails is not null
+            && string.Equals(SelectedAccount?.EmailAddress, selectedEmail, StringComparison.OrdinalIgnoreCase))
         {
             // The list is replaced wholesale and the tab counts are recomputed from the full
             // fetched set, not from the filtered view.
@@ -245,11 +252,15 @@ public partial class EmailTrackerViewModel : ObservableObject
     private async Task SelectAccount(EmailAccount? account)
     {
         if (account is null) return;
+        var run = ++_selectAccountRun;
         SelectedAccount = account;
         IsLoadingEmails = true;
         TrackedEmails.Clear();
 
         var emails = await _service.GetAccountEmailsAsync(_appSettings.Tracking, account.EmailAddress);
+        // Once the panel has closed or another selection has started, these emails are no longer
+        // the ones shown; the newer selection sets the list, the counts and the loading flag.
+        if (run != _selectAccountRun || SelectedAccount != account) return;
         foreach (var t in emails) TrackedEmails.Add(t);
 
         // Reading an account's emails counts as having seen its new opens — snapshot this
@@ -352,10 +363,13 @@ public partial class EmailTrackerViewModel : ObservableObject
         // Without a TrackingId there is nothing to look up on the tracker server.
         if (email is null || string.IsNullOrWhiteSpace(email.TrackingId)) return;
         // The visits view opens before the await, so it shows empty until the open events arrive.
+        var run = ++_showVisitsRun;
         VisitsForEmail = email;
         IsVisitsOpen = true;
         Visits.Clear();
         var events = await _service.GetEmailOpensAsync(_appSettings.Tracking, email.TrackingId);
+        // A visits view closed or reopened meanwhile gets none of this fetch's open events.
+        if (run != _showVisitsRun || VisitsForEmail != email) return;
         foreach (var ev in events) Visits.Add(ev);
     }
 
