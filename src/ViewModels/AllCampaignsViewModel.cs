@@ -57,6 +57,8 @@ public partial class AllCampaignsViewModel : ObservableObject
     [ObservableProperty] private TrackedEmail? _visitsForEmail;
     [ObservableProperty] private bool _isVisitsOpen;
     public ObservableCollection<EmailOpenEvent> Visits { get; } = [];
+    // Bumped by each ShowVisits call, so a fetch that returns after a newer one started is dropped.
+    private int _visitsRun;
 
     public bool Is24Hours => SelectedTimeRange == TimeRangeOption.Last24Hours;
     public bool Is7Days => SelectedTimeRange == TimeRangeOption.Last7Days;
@@ -282,12 +284,15 @@ public partial class AllCampaignsViewModel : ObservableObject
     private async Task ShowVisits(TrackedEmail email)
     {
         if (email is null || string.IsNullOrWhiteSpace(email.TrackingId)) return;
+        var run = ++_visitsRun;
         VisitsForEmail = email;
         // The pop-out opens and is cleared before the fetch, so it shows an empty list while the
         // opens load.
         IsVisitsOpen = true;
         Visits.Clear();
         var opens = await _service.GetEmailOpensAsync(_appSettings.Tracking, email.TrackingId);
+        // A pop-out closed or reopened meanwhile gets none of this fetch's open events.
+        if (run != _visitsRun || VisitsForEmail != email) return;
         foreach (var o in opens) Visits.Add(o);
     }
 

@@ -415,6 +415,7 @@ public partial class CampaignsViewModel : ObservableObject
         DetailAllCount = 0;
         DetailOpenedCount = 0;
         DetailUnopenedCount = 0;
+        IsLoadingDetailEmails = false;
         CloseDetailVisits();
         DetailFollowUpSteps.Clear();
 
@@ -423,6 +424,8 @@ public partial class CampaignsViewModel : ObservableObject
         if (campaign.FollowUpServerSideEnabled && campaign.FollowUpServerSideSyncConfirmed)
         {
             List<FollowUpStepStatus> followUps = await _followUpScheduling.GetCampaignFollowUpsAsync(_sessionToken, campaign.Id, CancellationToken.None);
+            // A panel closed or switched to another campaign meanwhile gets none of this campaign's data.
+            if (!IsCampaignDetailOpen || DetailCampaign != campaign) return;
             foreach (FollowUpStepStatus step in followUps)
                 DetailFollowUpSteps.Add(step);
         }
@@ -438,6 +441,9 @@ public partial class CampaignsViewModel : ObservableObject
         IsLoadingDetailEmails = true;
         DetailCampaignEmails.Clear();
         List<TrackedEmail> emails = await _tracker.GetCampaignEmailsAsync(_appSettings.Tracking, campaign.Id);
+        // A panel closed or switched to another campaign meanwhile gets none of these emails; the
+        // campaign opened since sets its own list and loading flag.
+        if (!IsCampaignDetailOpen || DetailCampaign != campaign) return;
         foreach (TrackedEmail e in emails) DetailCampaignEmails.Add(e);
         DetailAllCount = emails.Count;
         DetailOpenedCount = emails.Count(e => e.IsOpened);
