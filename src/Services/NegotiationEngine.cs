@@ -21,15 +21,16 @@ public class NegotiationEngine
 {
     /// <summary>
     /// Group 1 captures a "$"-prefixed amount and group 2 one followed by USD or "dollars";
-    /// ExtractPrice relies on this group order. Amounts allow up to six whole digits and two
-    /// decimals.
+    /// ExtractPrice relies on this group order. Amounts allow up to six whole digits, optionally
+    /// written with a comma thousands separator ("1,500"), and two decimals.
     /// </summary>
     private static readonly Regex PriceRegex = new(
-        @"\$\s?(\d{1,6}(?:\.\d{1,2})?)|(\d{1,6}(?:\.\d{1,2})?)\s?(?:USD|usd|dollars)",
+        @"\$\s?((?:\d{1,3},\d{3}|\d{1,6})(?:\.\d{1,2})?)|((?:\d{1,3},\d{3}|\d{1,6})(?:\.\d{1,2})?)\s?(?:USD|usd|dollars)",
         RegexOptions.Compiled);
 
     /// <summary>
-    /// Matched as substrings of the lowercased reply, so entries must stay lowercase.
+    /// Matched as whole words of the lowercased reply, skipping any right after "no" or "not"
+    /// ("no deal", "not accepted"), so entries must stay lowercase.
     /// </summary>
     private static readonly string[] AcceptPhrases =
     {
@@ -42,7 +43,8 @@ public class NegotiationEngine
     {
         "not interested", "no thanks", "no thank you", "we cannot accept", "unable to accept",
         "we can not negotiate", "cannot negotiate", "final price", "no negotiation", "fixed price",
-        "non-negotiable", "remove me", "not able to", "sorry we can't", "sorry we cannot"
+        "non-negotiable", "remove me", "not able to", "sorry we can't", "sorry we cannot", "no deal",
+        "not accepted"
     };
 
     private static readonly string[] AcceptedTemplates =
@@ -113,14 +115,15 @@ public class NegotiationEngine
     }
 
     /// <summary>
-    /// Order settles conflicts. Any accept phrase beats a reject phrase, and both beat a price, so
-    /// "$200 is our final price" is Rejected. A question mark counts only when no price appears.
+    /// Order settles conflicts. Any accept phrase not negated by "no" or "not" beats a reject
+    /// phrase, and both beat a price, so "$200 is our final price" is Rejected. A question mark
+    /// counts only when no price appears.
     /// </summary>
     public static ReplyClassification ClassifyHeuristic(string text)
     {
         var lower = text.ToLowerInvariant();
 
-        if (AcceptPhrases.Any(p => lower.Contains(p)))
+        if (AcceptPhrases.Any(p => Regex.IsMatch(lower, $@"(?<!\bno |\bnot )\b{Regex.Escape(p)}\b")))
         {
             return ReplyClassification.Accepted;
         }

@@ -151,7 +151,7 @@ public partial class ApprovalCenterViewModel : ObservableObject
                     var thread = MatchThread(email);
                     if (thread is null)
                     {
-                        thread = TryAdoptUntrackedReply(email);
+                        thread = TryAdoptUntrackedReply(email, account);
                         if (thread is null) continue;
                         // The adopted thread is added before the next email is processed. A later
                         // email in the same batch from the same sender and domain then matches it
@@ -200,6 +200,8 @@ public partial class ApprovalCenterViewModel : ObservableObject
                     draft.IncomingMessageId = email.MessageId;
                     draft.LatestMessageDate = email.Date.LocalDateTime;
                     draft.IsNewReply = !alreadyThere;
+                    // A draft written for an earlier message no longer answers this one.
+                    if (!alreadyThere) draft.HasDraft = false;
                     PopulateThreadMessages(draft, thread);
                     draftsTouched++;
                 }
@@ -590,7 +592,7 @@ public partial class ApprovalCenterViewModel : ObservableObject
     /// extracts the domain from the reply's own subject line and creates a new thread from it,
     /// so the reply still appears in Approval Inbox.
     /// </summary>
-    private DealThread? TryAdoptUntrackedReply(FetchedEmail email)
+    private DealThread? TryAdoptUntrackedReply(FetchedEmail email, EmailAccount account)
     {
         if (BuildDomainSubjectRegex() is not { } regex) return null;
 
@@ -613,7 +615,7 @@ public partial class ApprovalCenterViewModel : ObservableObject
         {
             Domain = domain,
             PublisherEmail = email.FromAddress,
-            AccountEmail = _appSettings.EmailAccounts.FirstOrDefault(a => a.IsConnected)?.EmailAddress ?? string.Empty,
+            AccountEmail = account.EmailAddress,
             Subject = email.Subject,
             Status = ThreadStatus.Sent,
             Note = "Recovered from an inbox reply with no locally tracked outbound thread.",

@@ -56,6 +56,9 @@ public partial class DealPipelineViewModel : ObservableObject
         thread.Status = ThreadStatus.DealDone;
         thread.LastActivityDate = DateTime.Now;
         _store.Save(_allThreads);
+        // Re-runs the stage filter, as in SetFilter, so a done thread leaves a filtered list.
+        ((IEditableCollectionView)ThreadsView).CommitEdit();
+        ThreadsView.Refresh();
     }
 
     [RelayCommand]

@@ -95,14 +95,17 @@ public partial class OutreachSendViewModel : ObservableObject
 
     public void RefreshAccounts()
     {
+        var previouslySelected = SelectedAccount?.EmailAddress;
         Accounts.Clear();
         foreach (var account in _appSettings.EmailAccounts)
         {
             Accounts.Add(account);
         }
-        // An existing selection is kept after a refresh. The first connected account is chosen
-        // only when nothing is selected; with none connected it stays null and Send refuses.
-        SelectedAccount ??= Accounts.FirstOrDefault(a => a.IsConnected);
+        // An existing selection is kept after a refresh while its account is still listed. The
+        // first connected account is chosen otherwise; with none connected it stays null and Send
+        // refuses.
+        SelectedAccount = Accounts.FirstOrDefault(a => a.EmailAddress == previouslySelected)
+            ?? Accounts.FirstOrDefault(a => a.IsConnected);
     }
 
     private void RecomputeSentToday()
@@ -354,7 +357,9 @@ public partial class OutreachSendViewModel : ObservableObject
     [RelayCommand(CanExecute = nameof(CanSend))]
     private async Task SendAsync()
     {
-        if (SelectedAccount is null)
+        // Taken once, so an account refresh during the run does not change or clear the sender.
+        var account = SelectedAccount;
+        if (account is null)
         {
             StatusMessage = "Connect and select a sending account first (see Sending Accounts).";
             return;
@@ -431,7 +436,7 @@ public partial class OutreachSendViewModel : ObservableObject
             try
             {
                 (thread, error) = await sendService.SendOneAsync(
-                    SelectedAccount,
+                    account,
                     candidate,
                     SubjectTemplate,
                     BodyTemplate,

@@ -80,6 +80,8 @@ public class OutreachNegotiationTests
     [InlineData("Sounds good, please go ahead with the article.", ReplyClassification.Accepted)]
     [InlineData("$200 is our final price.", ReplyClassification.Rejected)]
     [InlineData("Sorry, not interested in guest posts.", ReplyClassification.Rejected)]
+    [InlineData("Sorry, no deal at that price.", ReplyClassification.Rejected)]
+    [InlineData("Your offer is not accepted.", ReplyClassification.Rejected)]
     [InlineData("We charge 150 USD per post, do-follow link included?", ReplyClassification.Countered)]
     [InlineData("What topic would the article be on?", ReplyClassification.Question)]
     [InlineData("Thanks for reaching out.", ReplyClassification.Other)]
@@ -92,6 +94,7 @@ public class OutreachNegotiationTests
         Assert.Equal(200m, NegotiationEngine.ExtractPrice("$150 for a link insertion, 200 USD for a new post"));
         Assert.Equal(99.5m, NegotiationEngine.ExtractPrice("It's $ 99.50 per article."));
         Assert.Equal(80m, NegotiationEngine.ExtractPrice("80 dollars, 3 links max"));
+        Assert.Equal(1500m, NegotiationEngine.ExtractPrice("Our rate is $1,500 per post."));
         Assert.Null(NegotiationEngine.ExtractPrice("We have 3 slots left in 2025."));
     }
 
