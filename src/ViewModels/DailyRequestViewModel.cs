@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.Globalization;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
@@ -144,13 +145,14 @@ public partial class DailyRequestViewModel : ObservableObject
 
     /// <summary>
     /// Keeps every digit and dot anywhere in the text, so "12,500" gives 12500 and "1.2K" gives
-    /// 1.2. A result with two dots fails to parse and gives null.
+    /// 1.2. The dot is read as the decimal point whatever the app's culture. A result with two
+    /// dots fails to parse and gives null.
     /// </summary>
     private static double? ParseLeadingNumber(string text)
     {
         if (string.IsNullOrWhiteSpace(text))
             return null;
         var digits = new string(text.Where(c => char.IsDigit(c) || c == '.').ToArray());
-        return double.TryParse(digits, out double value) ? value : null;
+        return double.TryParse(digits, NumberStyles.Float, CultureInfo.InvariantCulture, out double value) ? value : null;
     }
 }

@@ -1056,7 +1056,9 @@ public partial class ProspectsViewModel : ObservableObject
             return;
         }
 
-        if (CustomColumnNames.Contains(newName, StringComparer.OrdinalIgnoreCase))
+        // A fixed column's canonical name or current label is refused too, as it would resolve
+        // to that fixed column from then on.
+        if (CustomColumnNames.Contains(newName, StringComparer.OrdinalIgnoreCase) || FixedColumnForCaption(newName) is not null)
         {
             return;
         }

@@ -515,15 +515,17 @@ public partial class SitesDatabaseViewModel : ObservableObject
         // anything we don't recognize becomes a user column.
         string? FindHeader(string[] candidates) =>
             table.Headers.FirstOrDefault(h => candidates.Any(c => h.Trim().Equals(c, StringComparison.OrdinalIgnoreCase)))
-            ?? table.Headers.FirstOrDefault(h => candidates.Any(c => h.Contains(c, StringComparison.OrdinalIgnoreCase)));
+            ?? candidates.Select(c => table.Headers.FirstOrDefault(h => h.Contains(c, StringComparison.OrdinalIgnoreCase))).FirstOrDefault(h => h != null);
 
         // FindHeader first tries an exact, trimmed match across all headers, and only then a
-        // header that merely contains a candidate, taking the first in file order. One header can
-        // therefore back more than one field. For example, "Domain Authority" serves Url through
-        // "domain" when there is no exact url header.
+        // header that merely contains a candidate, trying the candidates in their listed order
+        // and taking the first such header in file order. "Website URL" therefore serves Url
+        // through "url" even after a "Domain Authority" column. One header can still back more
+        // than one field: for example, "Domain Authority" serves Url through "domain" when no
+        // header holds "url" or "site".
         string? urlHeader = FindHeader(new[] { "url", "site url", "site", "domain", "website" });
-        string? daHeader = FindHeader(new[] { "da", "domain authority" });
-        string? drHeader = FindHeader(new[] { "dr", "domain rating" });
+        string? daHeader = FindHeader(new[] { "domain authority", "da" });
+        string? drHeader = FindHeader(new[] { "domain rating", "dr" });
         string? trafficHeader = FindHeader(new[] { "traffic" });
         string? nicheHeader = FindHeader(new[] { "niche", "category", "niche/category" });
         string? notesHeader = FindHeader(new[] { "notes", "note" });
