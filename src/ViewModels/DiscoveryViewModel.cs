@@ -349,8 +349,10 @@ public partial class DiscoveryViewModel : ObservableObject
             Results.Add(new DomainResult { Domain = d, Status = DiscoveryStatus.Pending });
         }
 
-        // Reset to "All" so new results are visible right away as they stream in.
+        // Reset to "All" so new results are visible right away as they stream in. The rows above
+        // were filtered on add under the old filter, so the view is refreshed too.
         ActiveFilter = ResultsFilter.All;
+        ResultsView.Refresh();
 
         TotalDomains = domains.Count;
         CompletedCount = 0;

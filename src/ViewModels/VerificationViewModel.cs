@@ -245,8 +245,10 @@ public partial class VerificationViewModel : ObservableObject
         foreach (var email in emails)
             Results.Add(new VerifiedEmailResult { Email = email, Status = VerificationStatus.Pending });
 
-        // Resets the filter so the fresh Pending rows are visible.
+        // Resets the filter so the fresh Pending rows are visible. They were filtered on add under
+        // the old filter, so the view is refreshed too.
         ActiveFilter = VerificationFilter.All;
+        ResultsView.Refresh();
         TotalEmails = emails.Count;
         VerifiedCount = 0;
         ValidCount = 0;
@@ -300,6 +302,12 @@ public partial class VerificationViewModel : ObservableObject
                     }
                     catch (OperationCanceledException)
                     {
+                        // A stopped check leaves the row Pending, as rows never started are.
+                        try
+                        {
+                            Application.Current.Dispatcher.Invoke(() => row.Status = VerificationStatus.Pending);
+                        }
+                        catch (OperationCanceledException) { }
                         return;
                     }
                     catch (Exception ex)
