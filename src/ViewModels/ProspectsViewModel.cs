@@ -800,9 +800,9 @@ public partial class ProspectsViewModel : ObservableObject
             return;
         }
 
-        if (new[] { "Domain", "Email", "Name", "Status" }.Contains(name, StringComparer.OrdinalIgnoreCase))
+        if (FixedColumnForCaption(name) is not null)
         {
-            // Already one of the four built-in fixed columns — see RenameColumn
+            // Already one of the four fixed columns, by name or current label — see RenameColumn
             // for the label-rename path; Add Column is only ever for a name
             // that doesn't exist yet.
             return;
@@ -956,9 +956,9 @@ public partial class ProspectsViewModel : ObservableObject
             return;
         }
 
-        // A name equal to a canonical fixed name or an existing custom column, in any case, is
-        // refused without a message.
-        if (new[] { "Domain", "Email", "Name", "Status" }.Contains(name, StringComparer.OrdinalIgnoreCase))
+        // A name equal to a fixed column's canonical name or current label, or to an existing
+        // custom column, in any case, is refused without a message.
+        if (FixedColumnForCaption(name) is not null)
         {
             return;
         }
