@@ -238,7 +238,7 @@ public static class FlowDocumentHtmlConverter
             {
                 sb.Append($"font-family:{family.Source};");
             }
-            else if (!cssFamily.Equals("Arial, sans-serif", StringComparison.OrdinalIgnoreCase))
+            else if (!cssFamily.Equals(GmailFonts.DefaultCssStack, StringComparison.OrdinalIgnoreCase))
             {
                 sb.Append($"font-family:{cssFamily};");
             }
@@ -250,7 +250,7 @@ public static class FlowDocumentHtmlConverter
         {
             // 1 WPF DIP equals 1 CSS px (both 1/96 inch), so the value is used unchanged. The 0.01
             // tolerance treats, for example, 13.004 as the default.
-            if (Math.Abs(sizeDip - 13d) > 0.01)
+            if (Math.Abs(sizeDip - GmailFonts.DefaultSizePx) > 0.01)
             {
                 // Invariant culture so a de-DE / fr-FR user (decimal comma) doesn't get "13,33px".
                 sb.Append($"font-size:{sizeDip.ToString("0.##", CultureInfo.InvariantCulture)}px;");
