@@ -8,9 +8,9 @@ namespace JALLETO.App.Services;
 /// Record equality compares Steps by list reference, not by the steps it contains.
 /// </summary>
 public record FollowUpSchedule(
-    JALLETO.App.Services.FollowUpSchedulingService Service,
+    FollowUpSchedulingService Service,
     string SessionToken,
-    List<JALLETO.App.Services.FollowUpScheduleStep> Steps);
+    List<FollowUpScheduleStep> Steps);
 
 /// <summary>
 /// ExactDateTime is nullable while the Delay values are always set. IsExactMode tells which kind of
