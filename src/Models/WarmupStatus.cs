@@ -1,8 +1,8 @@
 namespace JALLETO.App.Models;
 
 /// <summary>
-/// Controlled-ramp status for an <see cref="EmailSenderAccount"/>.
-/// Tracks position in the warmup ladder defined by <see cref="AppSettings.WarmupRampTable"/>:
+/// Controlled-ramp status for an <see cref="EmailAccount"/>.
+/// Tracks position in the warmup ladder:
 /// <list type="bullet">
 ///   <item>NotStarted — manually opted out, daily cap is flat</item>
 ///   <item>WarmingUp — actively in the ramp; cap follows the schedule until it reaches the steady ceiling</item>
