@@ -72,7 +72,7 @@ public partial class OutreachNegotiationViewModel : ObservableObject
     {
         var ollamaService = new OllamaService(_appSettings.Ai);
         var sampleEmailsPath = Path.Combine(AppContext.BaseDirectory, "TrainingData", "sample_emails.txt");
-        var emailHistoryPath = Path.Combine(_appSettings.EmailHistoryFolderPath, "email_history.txt");
+        var emailHistoryPath = Path.Combine(_appSettings.EmailHistoryFolderPath, EmailHistoryLogger.FileName);
         var tonePrimer = TrainingExampleService.BuildTonePrimer([sampleEmailsPath, emailHistoryPath]);
         return new NegotiationEngine(ollamaService, _appSettings.Ai, _appSettings.Negotiation, tonePrimer);
     }

@@ -270,7 +270,7 @@ public partial class OutreachSendViewModel : ObservableObject
     {
         var dialog = new OpenFileDialog
         {
-            Filter = "Candidate lists (*.csv;*.xlsx;*.xls)|*.csv;*.xlsx;*.xls|All files (*.*)|*.*",
+            Filter = CandidateImportService.OpenFileFilter,
             Title = "Import Candidates"
         };
         if (dialog.ShowDialog() != true)
