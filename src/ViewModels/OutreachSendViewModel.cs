@@ -66,7 +66,7 @@ public partial class OutreachSendViewModel : ObservableObject
     private EmailAccount? _selectedAccount;
 
     // Raised when AddCandidate creates a new row so the view can park the
-    // cell editor on its Domain cell — see OutreachSendTab.xaml.cs.
+    // cell editor on its Domain cell — see OutreachNegotiationView.xaml.cs.
     public event System.Action<OutreachCandidate>? CandidateAddedForEdit;
 
     public OutreachSendViewModel(

@@ -21,7 +21,7 @@ public partial class OutreachNegotiationView : UserControl
         CandidatesGrid.PreviewKeyDown += OnGridPreviewKeyDown;
     }
 
-    // ── Multi-cell paste ya Ctrl+V ──────────────────────────────────────────────
+    // ── Multi-cell paste via Ctrl+V ─────────────────────────────────────────────
 
     private void OnGridPreviewKeyDown(object sender, KeyEventArgs e)
     {
@@ -123,7 +123,7 @@ public partial class OutreachNegotiationView : UserControl
         int startCol = CandidatesGrid.Columns.IndexOf(cell.Column);
         if (startRow < 0 || startCol < 0) return;
 
-        // Cancel en curso antes de modificar
+        // Cancel any edit in progress before changing rows
         CandidatesGrid.CancelEdit(DataGridEditingUnit.Row);
 
         // CRLF is normalized and trailing newlines are trimmed. "a\tb\r\nc\td\r\n" becomes two
