@@ -73,8 +73,8 @@ public partial class ProspectsView : System.Windows.Controls.UserControl
 
     private void RefreshFixedColumnVisibility(ProspectsViewModel vm)
     {
-        // The cast selects the LINQ Contains overload, so hidden names match case-insensitively.
-        var hidden = (IEnumerable<string>)vm.HiddenFixedColumns;
+        // Hidden names match case-insensitively.
+        var hidden = vm.HiddenFixedColumns;
         DomainColumn.Visibility = hidden.Contains("Domain", StringComparer.OrdinalIgnoreCase) ? Visibility.Collapsed : Visibility.Visible;
         EmailColumn.Visibility  = hidden.Contains("Email",  StringComparer.OrdinalIgnoreCase) ? Visibility.Collapsed : Visibility.Visible;
         NameColumn.Visibility   = hidden.Contains("Name",   StringComparer.OrdinalIgnoreCase) ? Visibility.Collapsed : Visibility.Visible;
