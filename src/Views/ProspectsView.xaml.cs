@@ -81,7 +81,7 @@ public partial class ProspectsView : System.Windows.Controls.UserControl
         StatusColumn.Visibility = hidden.Contains("Status", StringComparer.OrdinalIgnoreCase) ? Visibility.Collapsed : Visibility.Visible;
     }
 
-    // Números de fila consecutivos a nivel de página — se actualizan al paginar
+    // Row numbers run on from page to page and follow the pager.
     private void LeadsGrid_LoadingRow(object sender, DataGridRowEventArgs e)
     {
         // Row headers continue across pages. With CurrentPage 3 and PageSize 50 the offset is 100,
@@ -203,7 +203,7 @@ public partial class ProspectsView : System.Windows.Controls.UserControl
         popup.Closed += (_, _) => Commit();
     }
 
-    // ── Selección múltiple y pegado ──────────────────────────────────────────
+    // ── Multi-cell selection and paste ───────────────────────────────────────
 
     private void LeadsGrid_PreviewKeyDown(object sender, KeyEventArgs e)
     {

@@ -84,7 +84,7 @@ public partial class SitesDatabaseView : UserControl
     /// </summary>
     private void RebuildCustomColumns(ObservableCollection<string> columnNames)
     {
-        // Snapshot position where custom columns will live (before Notes at end)
+        // Snapshot position where custom columns will live (after Notes, before the trailing row-action column)
         var insertIndex = _customColumns.Count > 0
             ? SitesGrid.Columns.IndexOf(_customColumns.Keys.First())
             : SitesGrid.Columns.Count - 1;
@@ -96,7 +96,7 @@ public partial class SitesDatabaseView : UserControl
         }
         _customColumns.Clear();
 
-        // Add new custom columns before the Notes column
+        // Add new custom columns before the trailing row-action column
         foreach (var colName in columnNames)
         {
             var col = new DataGridTextColumn
