@@ -257,17 +257,17 @@ public partial class SitesDatabaseView : UserControl
 
         // Columns without a SortMemberPath are dropped, so startCol indexes this filtered list,
         // not SitesGrid.Columns.
-        var headers = SitesGrid.Columns
+        var columnNames = SitesGrid.Columns
             .Select(c => c.SortMemberPath)
             .Where(t => !string.IsNullOrEmpty(t))
             .ToList();
 
-        var startCol = headers.IndexOf(bindingPath);
+        var startCol = columnNames.IndexOf(bindingPath);
         // The row index is taken from vm.Sites, the collection the paste writes into.
         var startRow = vm.Sites.IndexOf(site);
         if (startCol < 0 || startRow < 0)
             return;
 
-        vm.PasteFromClipboard(startRow, headers, startCol, Clipboard.GetText());
+        vm.PasteFromClipboard(startRow, columnNames, startCol, Clipboard.GetText());
     }
 }
