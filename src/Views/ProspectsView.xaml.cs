@@ -73,15 +73,15 @@ public partial class ProspectsView : System.Windows.Controls.UserControl
 
     private void RefreshFixedColumnVisibility(ProspectsViewModel vm)
     {
-        // The cast selects the LINQ Contains overload, so hidden names match case-insensitively.
-        var hidden = (IEnumerable<string>)vm.HiddenFixedColumns;
+        // Hidden names match case-insensitively.
+        var hidden = vm.HiddenFixedColumns;
         DomainColumn.Visibility = hidden.Contains("Domain", StringComparer.OrdinalIgnoreCase) ? Visibility.Collapsed : Visibility.Visible;
         EmailColumn.Visibility  = hidden.Contains("Email",  StringComparer.OrdinalIgnoreCase) ? Visibility.Collapsed : Visibility.Visible;
         NameColumn.Visibility   = hidden.Contains("Name",   StringComparer.OrdinalIgnoreCase) ? Visibility.Collapsed : Visibility.Visible;
         StatusColumn.Visibility = hidden.Contains("Status", StringComparer.OrdinalIgnoreCase) ? Visibility.Collapsed : Visibility.Visible;
     }
 
-    // Números de fila consecutivos a nivel de página — se actualizan al paginar
+    // Row numbers run on from page to page and follow the pager.
     private void LeadsGrid_LoadingRow(object sender, DataGridRowEventArgs e)
     {
         // Row headers continue across pages. With CurrentPage 3 and PageSize 50 the offset is 100,
@@ -203,7 +203,7 @@ public partial class ProspectsView : System.Windows.Controls.UserControl
         popup.Closed += (_, _) => Commit();
     }
 
-    // ── Selección múltiple y pegado ──────────────────────────────────────────
+    // ── Multi-cell selection and paste ───────────────────────────────────────
 
     private void LeadsGrid_PreviewKeyDown(object sender, KeyEventArgs e)
     {

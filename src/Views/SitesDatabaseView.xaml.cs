@@ -84,7 +84,7 @@ public partial class SitesDatabaseView : UserControl
     /// </summary>
     private void RebuildCustomColumns(ObservableCollection<string> columnNames)
     {
-        // Snapshot position where custom columns will live (before Notes at end)
+        // Snapshot position where custom columns will live (after Notes, before the trailing row-action column)
         var insertIndex = _customColumns.Count > 0
             ? SitesGrid.Columns.IndexOf(_customColumns.Keys.First())
             : SitesGrid.Columns.Count - 1;
@@ -96,7 +96,7 @@ public partial class SitesDatabaseView : UserControl
         }
         _customColumns.Clear();
 
-        // Add new custom columns before the Notes column
+        // Add new custom columns before the trailing row-action column
         foreach (var colName in columnNames)
         {
             var col = new DataGridTextColumn
@@ -257,17 +257,17 @@ public partial class SitesDatabaseView : UserControl
 
         // Columns without a SortMemberPath are dropped, so startCol indexes this filtered list,
         // not SitesGrid.Columns.
-        var headers = SitesGrid.Columns
+        var columnNames = SitesGrid.Columns
             .Select(c => c.SortMemberPath)
             .Where(t => !string.IsNullOrEmpty(t))
             .ToList();
 
-        var startCol = headers.IndexOf(bindingPath);
+        var startCol = columnNames.IndexOf(bindingPath);
         // The row index is taken from vm.Sites, the collection the paste writes into.
         var startRow = vm.Sites.IndexOf(site);
         if (startCol < 0 || startRow < 0)
             return;
 
-        vm.PasteFromClipboard(startRow, headers, startCol, Clipboard.GetText());
+        vm.PasteFromClipboard(startRow, columnNames, startCol, Clipboard.GetText());
     }
 }
