@@ -308,19 +308,19 @@ public static class CategoryDetector
     {
         try
         {
-            // This holds the XML body, not a URL. ?? falls through only on null, so an empty body
-            // from sitemap.xml does not lead to trying sitemap_index.xml.
-            var sitemapUrl = await fetch.GetStringWithFallbackAsync(CombineUrl(homeUrl, "/sitemap.xml"), ct).ConfigureAwait(false)
-                             ?? await fetch.GetStringWithFallbackAsync(CombineUrl(homeUrl, "/sitemap_index.xml"), ct).ConfigureAwait(false);
+            // ?? falls through only on null, so an empty body from sitemap.xml does not lead to
+            // trying sitemap_index.xml.
+            var sitemapContent = await fetch.GetStringWithFallbackAsync(CombineUrl(homeUrl, "/sitemap.xml"), ct).ConfigureAwait(false)
+                                 ?? await fetch.GetStringWithFallbackAsync(CombineUrl(homeUrl, "/sitemap_index.xml"), ct).ConfigureAwait(false);
 
-            if (string.IsNullOrWhiteSpace(sitemapUrl))
+            if (string.IsNullOrWhiteSpace(sitemapContent))
             {
                 return new List<string>();
             }
 
             // A regex is used rather than an XML parser, so namespaces and malformed markup do not
             // matter; only the first 300 locations are kept.
-            var locLines = Regex.Matches(sitemapUrl, @"<loc>\s*([^<\s]+)\s*</loc>", RegexOptions.IgnoreCase)
+            var locLines = Regex.Matches(sitemapContent, @"<loc>\s*([^<\s]+)\s*</loc>", RegexOptions.IgnoreCase)
                 .Select(m => m.Groups[1].Value)
                 .Take(MaxSitemapUrlsToScan)
                 .ToList();
