@@ -13,7 +13,7 @@ namespace JALLETO.App.Services;
 public static class ExportService
 {
     /// <summary>
-    /// Applies the export-scope selection (per plan: all, first N, last N, or a 1-based inclusive range) and
+    /// Applies the export-scope selection (all, first N, last N, or a 1-based inclusive range) and
     /// returns the subset to export. <paramref name="count"/> is reused for "first" / "last".
     /// </summary>
     public static List<DomainResult> ApplyScope(IReadOnlyList<DomainResult> source, ExportScope scope, int count, int rangeStart, int rangeEnd) => scope switch

@@ -7,7 +7,7 @@ using ExcelDataReader;
 
 namespace JALLETO.App.Services;
 
-/// <summary>Imports a domain list from .csv / .txt / .xlsx / .xls / .docx (per plan §5.1 / §14.3).</summary>
+/// <summary>Imports a domain list from .csv / .txt / .xlsx / .xls / .docx.</summary>
 public static class FileImportService
 {
     /// <summary>ExcelDataReader needs the codepage provider to handle the legacy .xls (BIFF) encodings.

@@ -18,7 +18,7 @@ using JALLETO.App.Views;
 namespace JALLETO.App.ViewModels;
 
 /// <summary>
-/// Email Discovery V1 — contact discovery mode. Not a general SEO audit tool.
+/// Email Discovery — contact discovery mode. Not a general SEO audit tool.
 /// </summary>
 public partial class DiscoveryViewModel : ObservableObject
 {
