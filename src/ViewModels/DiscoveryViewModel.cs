@@ -270,7 +270,7 @@ public partial class DiscoveryViewModel : ObservableObject
     {
         var dialog = new OpenFileDialog
         {
-            Filter = "Domain lists (*.csv;*.txt;*.xlsx;*.xls;*.docx)|*.csv;*.txt;*.xlsx;*.xls;*.docx|All files (*.*)|*.*",
+            Filter = FileImportService.OpenFileFilter,
             Title = "Import Domains"
         };
 

@@ -170,7 +170,7 @@ public partial class VerificationViewModel : ObservableObject
     {
         var dialog = new Microsoft.Win32.OpenFileDialog
         {
-            Filter = "Domain lists (*.csv;*.txt;*.xlsx;*.xls;*.docx)|*.csv;*.txt;*.xlsx;*.xls;*.docx|All files (*.*)|*.*",
+            Filter = FileImportService.OpenFileFilter,
             Title = "Import Emails"
         };
         if (dialog.ShowDialog() != true) return;
