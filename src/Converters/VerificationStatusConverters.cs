@@ -37,9 +37,9 @@ public class VerificationStatusToLabelConverter : IValueConverter
 /// Multi-value converter that shows a dynamic badge label per verification disposition.
 ///
 /// Value[0] (VerificationStatus)   — the disposition enum value.
-/// Value[1] (bool RoleBasedAccount) — optional; defaults to false when absent.
+/// Value[1] (bool IsRole)         — optional; defaults to false when absent.
 ///
-/// When Status is Risky or Invalid AND IsRoleBasedAccount is true the label gains " · Role"
+/// When Status is Risky or Invalid AND IsRole is true the label gains " · Role"
 /// (e.g. "Invalid · Role").
 /// </summary>
 public class VerificationStatusDisplayConverter : IMultiValueConverter

@@ -42,7 +42,7 @@ public partial class DiscoveryViewModel : ObservableObject
     public bool IsFilterNotFound => ActiveFilter == ResultsFilter.NotFound;
     public bool IsFilterInvalid => ActiveFilter == ResultsFilter.Invalid;
 
-    /// <summary>The three mutually-exclusive scan modes; bound to the UI mode selector.</summary>
+    /// <summary>The two mutually-exclusive scan modes; bound to the UI mode selector.</summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsBestMatchMode))]
     [NotifyPropertyChangedFor(nameof(IsFindAllMode))]
