@@ -18,7 +18,7 @@ using JALLETO.App.Views;
 namespace JALLETO.App.ViewModels;
 
 /// <summary>
-/// Email Discovery V1 — contact discovery mode. Not a general SEO audit tool.
+/// Email Discovery — contact discovery mode. Not a general SEO audit tool.
 /// </summary>
 public partial class DiscoveryViewModel : ObservableObject
 {
@@ -42,7 +42,7 @@ public partial class DiscoveryViewModel : ObservableObject
     public bool IsFilterNotFound => ActiveFilter == ResultsFilter.NotFound;
     public bool IsFilterInvalid => ActiveFilter == ResultsFilter.Invalid;
 
-    /// <summary>The three mutually-exclusive scan modes; bound to the UI mode selector.</summary>
+    /// <summary>The two mutually-exclusive scan modes; bound to the UI mode selector.</summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsBestMatchMode))]
     [NotifyPropertyChangedFor(nameof(IsFindAllMode))]
@@ -270,7 +270,7 @@ public partial class DiscoveryViewModel : ObservableObject
     {
         var dialog = new OpenFileDialog
         {
-            Filter = "Domain lists (*.csv;*.txt;*.xlsx;*.xls;*.docx)|*.csv;*.txt;*.xlsx;*.xls;*.docx|All files (*.*)|*.*",
+            Filter = FileImportService.OpenFileFilter,
             Title = "Import Domains"
         };
 
